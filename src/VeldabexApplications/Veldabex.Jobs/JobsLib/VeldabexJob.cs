@@ -80,6 +80,11 @@ namespace Veldabex.Jobs.JobsLib
         ParseParameters(parameters);
 				Database.SetSqlConnectionStringForTesting(oldSqlConnStr);
 				Initialize(_processId, oldSqlConnStr);
+        if (_errorTimeSpan > 0)
+        {
+          _cancelTimer = new System.Timers.Timer(_errorTimeSpan * 1000);
+          _cancelTimer.Elapsed += _cancelTimer_Elapsed;
+        }
         if (_cancelTimer != null)
         	_cancelTimer.Start();
         
@@ -91,6 +96,8 @@ namespace Veldabex.Jobs.JobsLib
       {
         log.Error("Caught exception while executing job - job terminated", ex);
       }
+      if (_cancelTimer != null)
+        _cancelTimer.Stop();
       if ((_warnTimeSpan > 0) && ((sw.TimeTaken / 1000) >= _warnTimeSpan))
       {
         warnLogger.WarnFormat("Processing JobsEngine logic '{0}' took {1} seconds more than the Warning defined runtime limitation of {2} seconds"
