@@ -93,3 +93,18 @@ create table user_items (user_id int references users on delete cascade, item_id
 
 -- Marks of the notifications that were handled, so that they are not sent again.
 create table user_notifications (user_id int, object_id uuid, notificationType int, handled timestamp not null default localtimestamp);
+
+create table qualifications (id uuid primary key default gen_random_uuid(), mandator_id uuid references mandators on delete cascade, name text not null);
+
+-- A user's qualification: educationTime is the user's education time in minutes.
+create table user_qualifications (user_id int references users on delete cascade, qualification_id uuid references qualifications on delete cascade, educationTime int not null default 0);
+
+-- Test sessions: state is TestSession.TestSessionState (0 open, 1 closing, 2 closed).
+create table test_sessions (
+  id uuid primary key default gen_random_uuid(),
+  mandator_id uuid,
+  user_id int,
+  item_id uuid,
+  state int not null default 0,
+  started timestamp not null default localtimestamp
+);
