@@ -73,8 +73,8 @@ namespace Veldabex.Core.Enums
 
   public enum StatusChangeReasons { None, Other, YearsEndReset, CalendarYearlyEnded }
 
-  public enum CertificationType { }
+  public enum CertificationType { Periodic = 1, CalendarYearly = 2 }
 
   [Flags]
-  public enum ManagerReCertNotificationRecipient { }
+  public enum ManagerReCertNotificationRecipient { DirectManager = 1, SecondLevelManager = 2 }
 }

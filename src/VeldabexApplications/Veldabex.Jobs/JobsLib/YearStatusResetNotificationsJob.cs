@@ -119,7 +119,7 @@ namespace Veldabex.Jobs.JobsLib
 
 					case UserNotificationType.YearStatusResetResetAlert:
 						if (ResetItemStatus(mandator, actvTestSess_id, userId, itemId, itemType))
-							SendMail(mandator, userId, itemId, userItemName, lang_id, "EducationTime.ItemStatus.YearsEndReset.ResetAlert ", usernotificationtype, educationTime);
+							SendMail(mandator, userId, itemId, userItemName, lang_id, "EducationTime.ItemStatus.YearsEndReset.ResetAlert", usernotificationtype, educationTime);
 						else
 							throw new Exception("ResetItemStatus failed");
 						break;

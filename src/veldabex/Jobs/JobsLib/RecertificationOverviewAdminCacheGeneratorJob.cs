@@ -10,7 +10,7 @@ namespace Veldabex.Jobs.JobsLib
     public class RecertificationOverviewAdminCacheGeneratorJob : VeldabexJob
     {
         private static readonly string RecertificationTileKey = "RZ";
-        private static readonly string DoTruncateParamName = "doTruncate";
+        private static readonly string DoTruncateParamName = "dotruncate";
 
         private readonly RecertificationOverviewAdminCacheManager _cacheManager;
 
