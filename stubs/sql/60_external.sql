@@ -2,7 +2,6 @@
 alter table users add column if not exists is_admin boolean not null default false;
 alter table users add column if not exists azure_id text;
 
--- An exchanger of a qualification: codeKey is its ExchangeLogic; is_running is its state while it runs.
 create table exchangers (
   qualification_id uuid references qualifications on delete cascade,
   codeKey text not null,
@@ -11,7 +10,6 @@ create table exchangers (
   is_running boolean not null default false
 );
 
--- What the exchangers sent: one row a user (educationTime for the progress exports).
 create table exchanger_exports (
   qualification_id uuid,
   codeKey text,
@@ -25,8 +23,6 @@ create table chats (id uuid primary key default gen_random_uuid(), mandator_id u
 
 create table chat_target_groups (chat_id uuid references chats on delete cascade, target_group_id uuid);
 
--- A target group's members: removed is set when the user leaves it.
 create table target_group_members (target_group_id uuid, user_id int references users on delete cascade, added timestamp not null default localtimestamp, removed timestamp);
 
--- The members of the chats in Microsoft Teams.
 create table teams_chat_members (teams_chat_id text, azure_id text);
