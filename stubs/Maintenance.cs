@@ -67,10 +67,11 @@ namespace Veldabex.BizObjects
       Sql.Run(@"with matches as (select g.id as target_group_id, u.id as user_id from target_groups g join users u on u.mandator_id = g.mandator_id
           where g.mandator_id = @p0 and exists (select 1 from target_group_rules r where r.target_group_id = g.id)
             and not exists (select 1 from target_group_rules r where r.target_group_id = g.id and not coalesce(to_jsonb(u) ->> lower(r.attribute) ilike r.pattern, false))),
-        left_groups as (delete from target_group_users t using target_groups g where g.id = t.target_group_id and g.mandator_id = @p0
+        left_groups as (update target_group_members t set removed = localtimestamp from target_groups g where g.id = t.target_group_id and g.mandator_id = @p0 and t.removed is null
           and exists (select 1 from target_group_rules r where r.target_group_id = g.id)
           and not exists (select 1 from matches m where m.target_group_id = t.target_group_id and m.user_id = t.user_id))
-        insert into target_group_users select * from matches on conflict do nothing", mandatorId);
+        insert into target_group_members (target_group_id, user_id) select * from matches m
+          where not exists (select 1 from target_group_members t where t.target_group_id = m.target_group_id and t.user_id = m.user_id and t.removed is null)", mandatorId);
     }
   }
 
@@ -104,10 +105,10 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
 
     public static void SyncUsers(Guid mandatorId, string appId)
     {
-      int updated = Sql.Run(@"update users u set firstname = d.firstname, lastname = d.lastname, email = d.email from azure_directory_users d
-        where d.app_id = @p1 and u.mandator_id = @p0 and lower(u.logon) = lower(d.logon) and (u.firstname, u.lastname, u.email) is distinct from (d.firstname, d.lastname, d.email)", mandatorId, appId);
-      int created = Sql.Run(@"insert into users (id, mandator_id, logon, firstname, lastname, email)
-        select (select coalesce(max(id), 0) from users) + row_number() over (order by d.logon), @p0, d.logon, d.firstname, d.lastname, d.email from azure_directory_users d
+      int updated = Sql.Run(@"update users u set firstname = d.firstname, lastname = d.lastname, email = d.email, azure_id = d.azure_id from azure_directory_users d
+        where d.app_id = @p1 and u.mandator_id = @p0 and lower(u.logon) = lower(d.logon) and (u.firstname, u.lastname, u.email, u.azure_id) is distinct from (d.firstname, d.lastname, d.email, d.azure_id)", mandatorId, appId);
+      int created = Sql.Run(@"insert into users (id, mandator_id, logon, firstname, lastname, email, azure_id)
+        select (select coalesce(max(id), 0) from users) + row_number() over (order by d.logon), @p0, d.logon, d.firstname, d.lastname, d.email, d.azure_id from azure_directory_users d
         where d.app_id = @p1 and not exists (select 1 from users u where u.mandator_id = @p0 and lower(u.logon) = lower(d.logon))", mandatorId, appId);
       log.InfoFormat("Azure app {0}: {1} users created, {2} updated", appId, created, updated);
     }

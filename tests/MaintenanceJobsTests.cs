@@ -87,11 +87,12 @@ namespace Veldabex.Jobs.Tests
         insert into target_groups (mandator_id, name) select m.id, v.name from mandators m, (values ('One', 'sales'), ('One', 'manual'), ('Two', 'other')) v(mandator, name) where m.name = v.mandator;
         insert into target_group_rules select id, 'Email', '%@SALES.example' from target_groups where name in ('sales', 'other');
         insert into target_group_rules select id, 'language_id', '1031' from target_groups where name = 'sales';
-        insert into target_group_users select id, 3 from target_groups where name in ('sales', 'manual')");
+        insert into target_group_members (target_group_id, user_id) select id, 3 from target_groups where name in ('sales', 'manual')");
 
       Run("TargetGroupAssignmentJob");
-      Assert.Equal("manual:3,other:4,sales:1", Col("select g.name || ':' || t.user_id from target_group_users t join target_groups g on g.id = t.target_group_id order by 1"));
-      Assert.Equal(1, TestDb.Table("select 1 from pg_stat_user_tables where relname = 'target_group_users' and last_analyze is not null").Rows.Count);
+      Assert.Equal("manual:3:,other:4:,sales:1:,sales:3:left", Col(@"select g.name || ':' || t.user_id || ':' || case when removed is not null then 'left' else '' end
+        from target_group_members t join target_groups g on g.id = t.target_group_id order by 1"));
+      Assert.Equal(1, TestDb.Table("select 1 from pg_stat_user_tables where relname = 'target_group_rules' and last_analyze is not null").Rows.Count);
     }
 
     [Fact]
@@ -116,13 +117,13 @@ namespace Veldabex.Jobs.Tests
     {
       TestDb.Exec(@"insert into mandators (name) values ('Plain'), ('Synced');
         insert into configuration select id, 'AzureSyncAppId', 'app-1' from mandators where name = 'Synced';
-        insert into azure_directory_users values ('app-1', 'anna@x', 'Anna', 'New', 'anna@x'), ('app-1', 'Bob@x', 'Bob', 'Changed', 'bob@x'), ('app-2', 'carl@x', 'Carl', 'Other', 'carl@x');
+        insert into azure_directory_users values ('app-1', 'a1', 'anna@x', 'Anna', 'New', 'anna@x'), ('app-1', 'b1', 'Bob@x', 'Bob', 'Changed', 'bob@x'), ('app-2', 'c1', 'carl@x', 'Carl', 'Other', 'carl@x');
         insert into users (id, mandator_id, logon, lastname) select v.id, m.id, v.logon, v.lastname from mandators m,
           (values (1, 'Synced', 'bob@x', 'Old'), (2, 'Synced', 'dora@x', 'Kept'), (3, 'Plain', 'anna@x', 'Untouched')) v(id, mandator, logon, lastname) where m.name = v.mandator");
 
       Run("AzureUsersSyncJob");
-      Assert.Equal("1:Synced:bob@x:Changed,2:Synced:dora@x:Kept,3:Plain:anna@x:Untouched,4:Synced:anna@x:New",
-        Col("select u.id || ':' || m.name || ':' || u.logon || ':' || u.lastname from users u join mandators m on m.id = u.mandator_id order by u.id"));
+      Assert.Equal("1:Synced:bob@x:Changed:b1,2:Synced:dora@x:Kept:,3:Plain:anna@x:Untouched:,4:Synced:anna@x:New:a1",
+        Col("select concat_ws(':', u.id, m.name, u.logon, u.lastname, coalesce(u.azure_id, '')) from users u join mandators m on m.id = u.mandator_id order by u.id"));
     }
   }
 }

@@ -1,4 +1,4 @@
--- Stand-in tables of the maintenance jobs: status history, login and action logs, target groups and their rules (each rule: a users column and an ilike pattern), configuration, Azure's directory users per app id, test-session statistics.
+-- Stand-in tables of the maintenance jobs: status history, login and action logs, target groups and their rules (each: a users column and an ilike pattern; the members: 60_external.sql's target_group_members), configuration, Azure's directory users per app id, test-session statistics.
 create table user_status_history (
   user_id int references users on delete cascade,
   item_id uuid,
@@ -15,11 +15,11 @@ create table target_groups (id uuid primary key default gen_random_uuid(), manda
 
 create table target_group_rules (target_group_id uuid references target_groups on delete cascade, attribute text not null, pattern text not null);
 
-create table target_group_users (target_group_id uuid references target_groups on delete cascade, user_id int references users on delete cascade, primary key (target_group_id, user_id));
-
 create table configuration (mandator_id uuid references mandators on delete cascade, key text not null, value text);
 
-create table azure_directory_users (app_id text not null, logon text not null, firstname text, lastname text, email text);
+alter table users add column if not exists azure_id text;
+
+create table azure_directory_users (app_id text not null, azure_id text not null, logon text not null, firstname text, lastname text, email text);
 
 alter table test_sessions add column points int, add column max_points int, add column stats_created timestamp;
 
