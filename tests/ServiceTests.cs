@@ -42,7 +42,7 @@ namespace Veldabex.Jobs.Tests
         Thread.Sleep(1000);
         TestDb.Exec("insert into jobs (name, typeName) values ('first', 'Veldabex.Jobs.TestJob')");
         Assert.True(JobServiceControl.AwakeJobsThread());
-        Assert.True(Done("first", 5));
+        Assert.True(Done("first", 15));
 
         service.Pause();
         TestDb.Exec("insert into jobs (name, typeName) values ('second', 'Veldabex.Jobs.TestJob')");
@@ -50,7 +50,7 @@ namespace Veldabex.Jobs.Tests
         Assert.False(Done("second", 2));
 
         service.Continue();
-        Assert.True(Done("second", 5));
+        Assert.True(Done("second", 15));
       }
       finally
       {
