@@ -1,6 +1,8 @@
-// Stand-in for the platform's mail queue: BOMail, BOFiles, Cryptor and the mail header keys.
+// Stand-in for the platform's mail queue (BOMail, BOFiles, MessageHeader); its Cryptor is plain Base64, reversible, no encryption.
 using System;
 using System.Data;
+using System.Text;
+using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
 {
@@ -8,27 +10,31 @@ namespace Veldabex.BizObjects
   {
     public enum ResultState
     {
-      Incompleted
+      Incompleted = -1
     }
 
     public static DataSet GetNextMailToSend(int processId)
     {
-      throw new NotImplementedException();
+      var mails = new DataSet();
+      mails.Tables.Add(Sql.Table(@"update mails set processId = @p0
+        where id in (select id from mails where processId is null order by created limit 10 for update skip locked) returning *", processId));
+      return mails;
     }
 
     public static void SetResult(Guid id, ResultState state, string message)
     {
-      throw new NotImplementedException();
+      SetResult(id, (int)state, message);
     }
 
     public static void SetResult(Guid id, int state, string message)
     {
-      throw new NotImplementedException();
+      Sql.Run("update mails set resultCode = @p1, resultMessage = @p2 where id = @p0", id, state, message);
     }
 
     public static void AddMailToNotifications(Guid id, Guid mandatorId, string to, string cc, string bcc, string sender, string subject, string contentKey)
     {
-      throw new NotImplementedException();
+      Sql.Run("insert into mail_notifications (mail_id, mandator_id, mailTo, mailCC, mailBCC, sender, subject, codekey) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+        id, mandatorId, to, cc, bcc, sender, subject, contentKey);
     }
   }
 
@@ -36,7 +42,7 @@ namespace Veldabex.BizObjects
   {
     public static DataRow SelectFile(Guid fileId)
     {
-      throw new NotImplementedException();
+      return Sql.Row("select * from files where id = @p0", fileId);
     }
   }
 
@@ -44,7 +50,7 @@ namespace Veldabex.BizObjects
   {
     public static string Decrypt(string encrypted)
     {
-      throw new NotImplementedException();
+      return Encoding.UTF8.GetString(Convert.FromBase64String(encrypted));
     }
   }
 }
