@@ -27,19 +27,21 @@ namespace Veldabex.Jobs.Tests
       Sink.RefuseTo = null;
     }
 
-    /// <summary>Runs EmailJob through ProcessJobs in an AppDomain whose config is the service's with the sink's port and these
-    /// settings (Mono neither rereads a changed config nor unloads such a domain safely: one domain per settings); returns the log.</summary>
+    /// <summary>Runs EmailJob through ProcessJobs in an AppDomain whose config holds the mail settings for the sink and these
+    /// (Mono neither rereads a changed config nor unloads such a domain safely: one domain per settings); returns the log.</summary>
     private static string[] RunEmailJob(params string[] settings)
     {
       AppDomain domain;
       if (!Domains.TryGetValue(string.Join("|", settings), out domain))
       {
-        var config = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "veldabex-jobs.exe.config"));
-        var values = new[] { "MailSmtpServerPort", Sink.Port.ToString() }.Concat(settings).ToArray();
-        for (int i = 0; i < values.Length; i += 2)
+        var values = new Dictionary<string, string> { { "MailSmtpServer", "127.0.0.1" }, { "MailSmtpServerPort", Sink.Port.ToString() }, { "MailSender", "noreply@veldabex.local" }, { "SendAlternateViewWithText", "true" } };
+        for (int i = 0; i < settings.Length; i += 2)
         {
-          config.Descendants("add").Single(a => (string)a.Attribute("key") == values[i]).SetAttributeValue("value", values[i + 1]);
+          values[settings[i]] = settings[i + 1];
         }
+        var config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+        config.Root.Elements("appSettings").Remove();
+        config.Root.Add(new XElement("appSettings", values.Select(v => new XElement("add", new XAttribute("key", v.Key), new XAttribute("value", v.Value)))));
         var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EmailJob" + Domains.Count + ".config");
         config.Save(file);
         domain = Domains[string.Join("|", settings)] = AppDomain.CreateDomain(file, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
