@@ -80,7 +80,7 @@ namespace Veldabex.BizObjects
     }
 
     /// <summary>The mandator's notifications that are due: not handled for good, their date reached (weeks or days before the start,
-    /// after the end), reminders again after the reminder days.</summary>
+    /// after the end; the start reminder emailReminderHours or else a day before), reminders again after the reminder days.</summary>
     public static DataTable HandleTrainingNotifications(Guid mandatorId, WorkflowType workflowType, int seatsWeeks, int participantsListDays,
       int autoReleaseWarningWeeks, int bookedParticipantsWeeks, int trainerInfoWeeks, int feedbackReminder, int preconditionsNotMetFirstWeeks,
       int preconditionsNotMetLastWeeks, bool requireParticipationForPoll, DateTime? eventFeedbackStartDate)
@@ -95,7 +95,7 @@ namespace Veldabex.BizObjects
             when 5 then t.startDate - make_interval(days => @p3) when 6 then t.startDate - make_interval(weeks => @p6)
             when 7 then t.startDate - make_interval(weeks => @p6) when 8 then e.endDate when 9 then e.endDate + e.reminder
             when 10 then e.endDate when 11 then e.endDate when 12 then t.startDate - make_interval(weeks => @p8)
-            when 13 then t.startDate - make_interval(weeks => @p9) when 14 then t.startDate - make_interval(hours => t.emailReminderHours)
+            when 13 then t.startDate - make_interval(weeks => @p9) when 14 then t.startDate - make_interval(hours => coalesce(nullif(t.emailReminderHours, 0), 24))
             when 16 then e.endDate + make_interval(weeks => tt.eventFeedbackStartWeeks)
             when 17 then e.endDate + make_interval(weeks => tt.eventFeedbackStartWeeks) + e.reminder else '-infinity' end
           and (n.handled is null or n.notificationType_id not in (9, 17) or n.handled + e.reminder <= localtimestamp)

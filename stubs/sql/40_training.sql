@@ -2,6 +2,7 @@
 create table organisation_units (id uuid primary key default gen_random_uuid(), mandator_id uuid references mandators on delete cascade, name text);
 
 alter table users add column organisationUnit_id uuid;
+alter table mails add column if not exists user_id int, add column if not exists source_id uuid;
 
 -- workflow: BOTraining.WorkflowType (0 Pull, 1 Push); the event feedback's start (weeks after the end) and end (months after its start).
 create table training_titles (
