@@ -143,21 +143,24 @@ namespace Veldabex.BizObjects
       return Sql.Row("select * from training_titles where id = @p0", trainingTitleId);
     }
 
-    /// <summary>A row for each seat allocation: its seats, the bookings of its users, and its pool (itself where it has seats, else its
-    /// mandator's) with the pool's seats and bookings; with multiMandator the training's total row (no mandator) with the bookings left over.</summary>
+    /// <summary>A row for each seat allocation: its seats and its pool (itself where it has seats, else its mandator's) with the pool's seats
+    /// and bookings; booked are the pool's bookings, where it shares its mandator's pool its own users' ones. With multiMandator the
+    /// training's total row (no mandator) whose booked make the column add up to the training's bookings.</summary>
     public static DataTable SelectSeatCounts(Guid? mandatorId, Guid? orgUnitId, Guid trainingId, bool onlyMandator, bool multiMandator)
     {
       return Sql.Table(@"with r as (select s.*, case when s.seatCount > 0 then s.organisationUnit_id else s.mandator_id end as pool
             from training_seats s where s.training_id = @p2),
-          b as (select coalesce(r.organisationUnit_id, u.mandator_id) as unit from training_users tu join users u on u.id = tu.user_id
-            left join r on r.organisationUnit_id = u.organisationUnit_id where tu.training_id = @p2 and " + Booked + @")
-        select r.mandator_id, r.organisationUnit_id, r.seatCount, (select count(*) from b where b.unit = r.organisationUnit_id)::int as bookedSeatsMandator,
-          p.seatCount as parentOuSeatCount, (select count(*) from b join r x on x.organisationUnit_id = b.unit where x.pool = r.pool)::int as parentOuBookedSeatCount,
-          m.name as mandatorName, o.name as OrganisationUnitName
-        from r join r p on p.organisationUnit_id = r.pool join mandators m on m.id = r.mandator_id left join organisation_units o on o.id = r.organisationUnit_id
-        where (@p0::uuid is null or r.mandator_id = @p0) and (@p1::uuid is null or r.organisationUnit_id = @p1) and (not @p3 or r.organisationUnit_id = r.mandator_id)
-        union all select null, null, seatCount, (select count(*) from b where b.unit not in (select organisationUnit_id from r))::int, 0, 0, null, null
-          from trainings where id = @p2 and @p4",
+          b as (select coalesce(r.organisationUnit_id, u.mandator_id) as unit, coalesce(r.pool, u.mandator_id) as pool
+            from training_users tu join users u on u.id = tu.user_id left join r on r.organisationUnit_id = u.organisationUnit_id where tu.training_id = @p2 and " + Booked + @"),
+          x as (select r.mandator_id, r.organisationUnit_id, r.seatCount,
+              (select count(*) from b where case when r.pool = r.organisationUnit_id then b.pool else b.unit end = r.organisationUnit_id)::int as bookedSeatsMandator,
+              coalesce(p.seatCount, 0) as parentOuSeatCount, (select count(*) from b where b.pool = r.pool)::int as parentOuBookedSeatCount,
+              m.name as mandatorName, o.name as OrganisationUnitName
+            from r left join r p on p.organisationUnit_id = r.pool join mandators m on m.id = r.mandator_id left join organisation_units o on o.id = r.organisationUnit_id
+            where (@p0::uuid is null or r.mandator_id = @p0) and (@p1::uuid is null or r.organisationUnit_id = @p1) and (not @p3 or r.organisationUnit_id = r.mandator_id))
+        select * from x union all select null, null, seatCount, ((select count(*) from b) - (select coalesce(sum(bookedSeatsMandator), 0) from x))::int, 0, 0, null, null
+          from trainings where id = @p2 and @p4
+        order by mandatorName, OrganisationUnitName nulls first",
         mandatorId, orgUnitId, trainingId, onlyMandator, multiMandator);
     }
 

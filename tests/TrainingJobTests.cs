@@ -14,7 +14,6 @@ namespace Veldabex.Jobs.Tests
     public TrainingJobTests()
     {
       TestDb.Reset();
-      var ap = new log4net.Appender.FileAppender { File = "/tmp/i6.log", Layout = new log4net.Layout.SimpleLayout(), AppendToFile = true }; ap.ActivateOptions(); log4net.Config.BasicConfigurator.Configure(ap);//DEBUG
       _m = (Guid)TestDb.Table("insert into mandators (name) values ('Acme') returning id").Rows[0]["id"];
       TestDb.Exec("insert into mandators (name) values ('Other')");
       TestDb.Exec(@"insert into users (id, mandator_id, firstname, lastname, email) values (1, @p0, 'Sys', 'Admin', 'admin@acme.test'),

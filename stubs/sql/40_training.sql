@@ -94,8 +94,17 @@ create table annotations (
 );
 
 insert into resource_strings (mandator_id, language_id, key, value) values
-  (null, 1031, 'MailTemplate.AdminTool.Placeholder.Content.MandatorString', '{0}'),
-  (null, 1031, 'MailTemplate.AdminTool.Placeholder.Content.MandatorsSeatsDetails', 'Plätze: {0}, gebucht: {1}, frei: {2}'),
+  (null, 1031, 'MailTemplate.AdminTool.Placeholder.Content.MandatorString', '<b>{0}</b>'),
+  (null, 1031, 'MailTemplate.AdminTool.Placeholder.Content.MandatorsSeatsDetails', 'Plätze: {0}, gebucht: {1}, frei: {2}<br />'),
+  (null, 1031, 'AdminTool.Inhalt.Trainings.UserList.Mail.Body.PARTICIPATION.Feedback', 'Feedback zu {0}'),
+  (null, 1031, 'AdminTool.Inhalt.Trainings.AdminTrainingsUserList.Participants.Title', '{0}, {1} - {2}'),
+  (null, 1031, 'AdminTool.Inhalt.Trainings.UserList.ParticipantList', 'Teilnehmerliste'),
+  (null, 1031, 'AdminTool.Inhalt.Trainings.UserList.ParticipantExpectations', 'Erwartungen'),
+  (null, 1031, 'AdminURLs.AdminTrainingEventEditNights.ExportFile', 'Übernachtungen'),
+  (null, 1031, 'AdminTool.Inhalt.Trainings.AdminTrainingsUserList.Participants.Label', 'Teilnehmer'),
+  (null, 1031, 'AdminTool.Inhalt.Trainings.AdminTrainingsUserList.Trainers.Label', 'Trainer'),
+  (null, 1031, 'AdminTool.General.Lists.Caption.Trainers', 'Trainer'),
+  (null, 1031, 'AdminTool.General.Caption.Tag2', 'Tag'),
   (null, 1031, 'MailTemplate.Placeholder.DateRange.SameDay', '{0:dd.MM.yyyy}, {0:HH:mm} - {1:HH:mm}'),
   (null, 1031, 'MailTemplate.Placeholder.DateRange.Days', '{0:dd.MM.yyyy HH:mm} - {1:dd.MM.yyyy HH:mm}'),
   (null, 1033, 'MailTemplate.Placeholder.DateRange.SameDay', '{0:MM/dd/yyyy}, {0:h:mm tt} - {1:h:mm tt}'),
