@@ -49,7 +49,7 @@ namespace Veldabex.BizObjects
 
     public enum ExpectationFilterValues { All }
 
-    private const string Booked = "tu.status = 2";
+    internal const string Booked = "tu.status = 2";
 
     private static List<NotificationType> Types(string notifications)
     {
@@ -57,7 +57,6 @@ namespace Veldabex.BizObjects
         .Select(s => (NotificationType)Enum.Parse(typeof(NotificationType), s.Trim(), true)).ToList();
     }
 
-    /// <summary>The notification row that a type's handled mark is kept on: ExecuteCompleted* stand for the FeedbackCompleted* rows.</summary>
     internal static int Stored(NotificationType type)
     {
       return (int)(type == NotificationType.ExecuteCompleted ? NotificationType.FeedbackCompleted
@@ -69,7 +68,6 @@ namespace Veldabex.BizObjects
       return string.Join(", ", Types(notifications));
     }
 
-    /// <summary>Creates the listed notifications for the mandator's trainings of the workflow (and those it has seats in, multi-mandator).</summary>
     public static void InitializeTrainingNotifications(Guid mandatorId, WorkflowType workflowType, string notifications, bool multiMandator)
     {
       Sql.Run(@"insert into training_notifications (training_id, mandator_id, notificationType_id)
@@ -79,8 +77,6 @@ namespace Veldabex.BizObjects
         mandatorId, (int)workflowType, Types(notifications).Select(t => (int)t).ToArray(), multiMandator);
     }
 
-    /// <summary>The mandator's notifications that are due: not handled for good, their date reached (weeks or days before the start,
-    /// after the end; the start reminder emailReminderHours or else a day before), reminders again after the reminder days.</summary>
     public static DataTable HandleTrainingNotifications(Guid mandatorId, WorkflowType workflowType, int seatsWeeks, int participantsListDays,
       int autoReleaseWarningWeeks, int bookedParticipantsWeeks, int trainerInfoWeeks, int feedbackReminder, int preconditionsNotMetFirstWeeks,
       int preconditionsNotMetLastWeeks, bool requireParticipationForPoll, DateTime? eventFeedbackStartDate)
@@ -105,7 +101,6 @@ namespace Veldabex.BizObjects
         feedbackReminder, preconditionsNotMetFirstWeeks, preconditionsNotMetLastWeeks, eventFeedbackStartDate);
     }
 
-    /// <summary>Yes: handled this time, it goes on; No and YesNotContinuously: handled for good.</summary>
     public static void NotificationHandled(Guid trainingId, NotificationType type, NotificationAction action, bool requireParticipationForPoll)
     {
       Sql.Run("update training_notifications set handled = localtimestamp, done = @p2 where training_id = @p0 and notificationType_id = @p1",
@@ -118,7 +113,6 @@ namespace Veldabex.BizObjects
         trainingId, mandatorId, Stored(type));
     }
 
-    /// <summary>The training's users, booked or not booked (targets), of the mandator or of all mandators.</summary>
     public static DataTable GetTrainingEventUserList(Veldabex.Web.UI.AppUser user, Guid mandatorId, bool multiMandator, Guid trainingId,
       string nameFilter, string orgUnitFilter, EmailFilterValues emailFilter, BookingFilterValues bookingFilter, string roleFilter,
       string statusFilter, PreconditionFilterValues preconditionFilter, AttendanceFilterValues attendanceFilter,
@@ -143,9 +137,6 @@ namespace Veldabex.BizObjects
       return Sql.Row("select * from training_titles where id = @p0", trainingTitleId);
     }
 
-    /// <summary>A row for each seat allocation: its seats and its pool (itself where it has seats, else its mandator's) with the pool's seats
-    /// and bookings; booked are the pool's bookings, where it shares its mandator's pool its own users' ones. With multiMandator the
-    /// training's total row (no mandator) whose booked make the column add up to the training's bookings.</summary>
     public static DataTable SelectSeatCounts(Guid? mandatorId, Guid? orgUnitId, Guid trainingId, bool onlyMandator, bool multiMandator)
     {
       return Sql.Table(@"with r as (select s.*, case when s.seatCount > 0 then s.organisationUnit_id else s.mandator_id end as pool
@@ -164,7 +155,6 @@ namespace Veldabex.BizObjects
         mandatorId, orgUnitId, trainingId, onlyMandator, multiMandator);
     }
 
-    /// <summary>Releases seats: the allocation shrinks by them and records them as released.</summary>
     public static void SetTrainingMandatorReleasedSeats(Guid trainingId, Guid mandatorId, int seats)
     {
       SetTrainingOrgUnitReleasedSeats(trainingId, mandatorId, seats);
@@ -176,7 +166,6 @@ namespace Veldabex.BizObjects
         trainingId, orgUnitId, seats);
     }
 
-    /// <summary>Each booked user's status of each test of the training; for the trainer, the users of all mandators.</summary>
     public static DataTable GetUsersForTrainingTestStatus(Guid trainingId, Guid mandatorId, bool forTrainer, int languageId)
     {
       return Sql.Table(@"select coalesce(ui.status, 0) as testStatus, u.firstname, u.lastname, i.title as testTitle
@@ -185,7 +174,6 @@ namespace Veldabex.BizObjects
         where tu.training_id = @p0 and " + Booked + " and (@p2 or u.mandator_id = @p1) order by i.title, u.lastname, u.firstname", trainingId, mandatorId, forTrainer);
     }
 
-    /// <summary>The booked participants, of all mandators where the mandator's trainings are multi-mandator.</summary>
     public static DataTable BuildParticipantsList(int userId, BOUser.SortSpec sort, Guid mandatorId, Mandator mandator, int languageId,
       Guid trainingId, bool flag1, bool flag2, string filter1, bool flag3, string filter2, bool flag4, string filter3,
       WorkflowType workflowType, bool flag5)
@@ -209,7 +197,6 @@ namespace Veldabex.BizObjects
     private const string Participants = @" from training_users tu join users u on u.id = tu.user_id
         where tu.training_id = @p0 and " + Booked + " and (tu.participated or not @p1)";
 
-    /// <summary>Each participant's polls (one for each trainer) and those done; with requireParticipationForPoll only those who took part.</summary>
     public static DataTable GetTrainingUsersFeedbackStatus(Guid trainingId, Guid mandatorId, bool allUsers, NotificationType type, bool requireParticipationForPoll)
     {
       return Sql.Table(@"select tu.user_id, u.mandator_id, u.language_id as Language_ID,
@@ -219,7 +206,6 @@ namespace Veldabex.BizObjects
         + Participants + " and (@p2 or u.mandator_id = @p3)", trainingId, requireParticipationForPoll, allUsers, mandatorId);
     }
 
-    /// <summary>The booked users that haven't had the reminder with the key for their attendance (hybrid: 2 virtual, 1 local).</summary>
     public static DataTable GetUsersForTrainingStartNotifications(Guid trainingId, Guid mandatorId, string key, string msTeamsKey, string localKey)
     {
       return Sql.Table(@"select u.mandator_id, tu.user_id as intUserCn, u.language_id as Language_ID, tu.attendance
@@ -236,7 +222,6 @@ namespace Veldabex.BizObjects
         trainingId, mandatorId);
     }
 
-    /// <summary>Each participant and whether they gave the event feedback (a feedback without trainer); for the first reminder, those who haven't had it.</summary>
     public static DataTable GetTrainingUsersEventFeedbackStatus(Guid trainingId, NotificationType type)
     {
       return Sql.Table(@"select tu.user_id, u.language_id as Language_ID,
@@ -275,7 +260,6 @@ namespace Veldabex.BizObjects
     }
 
     private readonly Mandator _mandator;
-    private readonly Veldabex.Web.UI.AppUser _user;
     private readonly Dictionary<int, Guid?> _users;
     private readonly Training _training;
 
@@ -283,7 +267,6 @@ namespace Veldabex.BizObjects
       bool flag1, bool flag2, bool flag3, bool flag4)
     {
       _mandator = mandator;
-      _user = user;
       _users = users;
       _training = training;
     }
@@ -295,7 +278,6 @@ namespace Veldabex.BizObjects
     public Guid? AttachmentFileIDParticipantsList { get; set; }
     public Guid? AttachmentFileIDOvernighList { get; set; }
 
-    /// <summary>Release: each user is released (invited) and gets the invitation with the link and the attachments.</summary>
     public void ExecuteAction()
     {
       var row = _training.Row;
@@ -316,29 +298,24 @@ namespace Veldabex.BizObjects
       }
     }
 
-    internal static ITrainingNotificationContext Context(Mandator mandator, DataRow row, int language, Training training)
+    private static ITrainingNotificationContext Context(Mandator mandator, DataRow row, int language, Training training)
     {
       var localization = new Localization(language, mandator.ResourceString);
-      DateTime start = (DateTime)row["startDate"];
-      DateTime end = CommonHelper.GetDate(row["endDate"]) ?? start;
-      Func<string, string> format = f => DateRangeFormatter.FormatDateRange(start, null, f);
-      return new TrainingNotificationContext(row["titleForLearners"].ToString(), format(localization.ShortDateTimeFormat),
-        DateRangeFormatter.FormatDateRange(end, null, localization.ShortDateTimeFormat), format(localization.ShortDateOnlyFormat),
-        DateRangeFormatter.FormatDateRange(end, null, localization.ShortDateOnlyFormat),
+      string time = localization.ShortDateTimeFormat, date = localization.ShortDateOnlyFormat;
+      DateTime start = (DateTime)row["startDate"], end = CommonHelper.GetDate(row["endDate"]) ?? start;
+      return new TrainingNotificationContext(row["titleForLearners"].ToString(), DateRangeFormatter.FormatDateRange(start, null, time),
+        DateRangeFormatter.FormatDateRange(end, null, time), DateRangeFormatter.FormatDateRange(start, null, date), DateRangeFormatter.FormatDateRange(end, null, date),
         new DateTimePlaceholderFormatter(mandator.ResourceStringFormat).FormatPlaceholderValue(language, start, end), "", (Guid)row["id"], mandator.Id,
-        mandator.SystemUser.UserId, null, (Guid)row["id"], row["organizer_id"] as Guid?, training,
-        DateRangeFormatter.FormatDateRange(start, end, localization.ShortDateTimeFormat));
+        mandator.SystemUser.UserId, null, (Guid)row["id"], row["organizer_id"] as Guid?, training, DateRangeFormatter.FormatDateRange(start, end, time));
     }
 
-    /// <summary>The booked users' expectations; the appendix names the training.</summary>
     public static DataTable CreateExpectationsList(Veldabex.Web.UI.AppUser user, Guid trainingId, DataRow training, ref string appendix)
     {
       appendix = training["titleForLearners"] + " " + user.GetDateTimeString(training, "startDate", false);
       return Sql.Table(@"select tu.user_id, u.lastname, u.firstname, tu.expectation from training_users tu join users u on u.id = tu.user_id
-        where tu.training_id = @p0 and tu.status = 2 and coalesce(tu.expectation, '') <> '' order by u.lastname, u.firstname", trainingId);
+        where tu.training_id = @p0 and " + BOTraining.Booked + @" and coalesce(tu.expectation, '') <> '' order by u.lastname, u.firstname", trainingId);
     }
 
-    /// <summary>The overnight stays of the participants and of the trainers.</summary>
     public static Dictionary<string, DataTable> CreateOvernightList(Veldabex.Web.UI.AppUser user, Guid trainingId, DataRow training,
       DataTable participants, out string filterValue, out string infoMessage)
     {
@@ -375,7 +352,6 @@ namespace Veldabex.BizObjects
 
   public static class BOTrainers
   {
-    /// <summary>For each trainer: the participants' feedbacks on them, done and expected, and whether one came since the last notification.</summary>
     public static List<TrainerFeedbackData> GetTrainingFeedbackStatusPerTrainer(Guid trainingId, Guid mandatorId, bool onlyActive, BOTraining.NotificationType type)
     {
       return Sql.Table(@"select tr.id, tr.email, tr.language_id, tr.user_id,
@@ -465,7 +441,6 @@ namespace Veldabex.BizObjects.Tas.Export
     public bool IsAggregate { get; set; }
   }
 
-  /// <summary>The trainer's feedback report of the training: count and average rating, then the comments, as a stored file.</summary>
   public class TrainerFeedbackReportGenerator
   {
     private readonly TrainerFeedbackParameters _parameters;
@@ -518,7 +493,6 @@ namespace Veldabex.BizObjects.Mail.PlaceholderFormatters
     }
   }
 
-  /// <summary>A date range by the language's resource string for one day or for several days.</summary>
   public class DateTimePlaceholderFormatter
   {
     private readonly ResourceStringFormat _format;
@@ -537,7 +511,6 @@ namespace Veldabex.BizObjects.Mail.PlaceholderFormatters
 
 namespace Veldabex.Export
 {
-  /// <summary>A CSV export, stored in the files table.</summary>
   public class Exporter
   {
     private readonly Veldabex.Web.UI.AppUser _user;
@@ -570,7 +543,6 @@ namespace Veldabex.Export
     }
   }
 
-  /// <summary>Writes a header table and a data table into its stream (as CSV) and stores it in the files table.</summary>
   public class ExcelFileHandler
   {
     public ExcelFileHandler(Stream stream)
@@ -604,7 +576,6 @@ namespace Export.ParticipantList
     }
   }
 
-  /// <summary>The participants list with its title and info lines, stored in the files table.</summary>
   public class ParticipantListExporter
   {
     internal string FileName;

@@ -4,7 +4,6 @@ create table organisation_units (id uuid primary key default gen_random_uuid(), 
 alter table users add column organisationUnit_id uuid;
 alter table mails add column if not exists user_id int, add column if not exists source_id uuid;
 
--- workflow: BOTraining.WorkflowType (0 Pull, 1 Push); the event feedback's start (weeks after the end) and end (months after its start).
 create table training_titles (
   id uuid primary key default gen_random_uuid(),
   mandator_id uuid references mandators on delete cascade,
@@ -17,7 +16,6 @@ create table training_titles (
   eventFeedbackEndMonths int
 );
 
--- A training (event) of a title; seatCount is the training's total size, 0 where only the mandators' seats count.
 create table trainings (
   id uuid primary key default gen_random_uuid(),
   trainingTitle_id uuid not null references training_titles on delete cascade,
@@ -32,7 +30,6 @@ create table trainings (
   seatCount int not null default 0
 );
 
--- Seats of a mandator (organisationUnit_id = mandator_id) or of one of its organisation units.
 create table training_seats (
   training_id uuid references trainings on delete cascade,
   mandator_id uuid references mandators on delete cascade,
@@ -41,7 +38,6 @@ create table training_seats (
   releasedSeats int not null default 0
 );
 
--- A user of a training: status 0 target (not booked), 1 released (invited), 2 booked; attendance 1 local, 2 virtual.
 create table training_users (
   training_id uuid references trainings on delete cascade,
   user_id int references users on delete cascade,
@@ -52,7 +48,6 @@ create table training_users (
   expectation text
 );
 
--- The training's notifications for each mandator; done once handled for good, handled = when last handled.
 create table training_notifications (
   training_id uuid references trainings on delete cascade,
   mandator_id uuid references mandators on delete cascade,
@@ -65,7 +60,6 @@ create table trainers (id uuid primary key default gen_random_uuid(), user_id in
 
 create table training_trainers (training_id uuid references trainings on delete cascade, trainer_id uuid references trainers on delete cascade, nights int not null default 0);
 
--- A user's feedback on a trainer of the training (a poll), or on the event itself where trainer_id is null.
 create table training_feedback (
   training_id uuid references trainings on delete cascade,
   trainer_id uuid,
@@ -75,15 +69,12 @@ create table training_feedback (
   completed timestamp not null default localtimestamp
 );
 
--- Tests of a training (their status is the user's item status) and preconditions of a title (met when passed).
 create table training_tests (training_id uuid references trainings on delete cascade, item_id uuid references items on delete cascade);
 
 create table training_preconditions (trainingTitle_id uuid references training_titles on delete cascade, item_id uuid references items on delete cascade);
 
--- Users who reserved a title and wait for a date.
 create table training_reservations (trainingTitle_id uuid references training_titles on delete cascade, user_id int references users on delete cascade);
 
--- Annotations of a training or title; type 1 = mail attachment (file_id).
 create table annotations (
   id uuid primary key default gen_random_uuid(),
   mandator_id uuid references mandators on delete cascade,
