@@ -453,8 +453,8 @@ namespace Veldabex.BizObjects.Tas.Export
     public Guid GetFileID()
     {
       var p = _parameters;
-      var report = Sql.Table(@"select tr.firstname || ' ' || tr.lastname as trainer, count(f.*)::int as feedbacks, round(avg(f.rating), 2) as rating,
-          string_agg(f.comment, ' | ') as comments
+      var report = Sql.Table(@"select tr.firstname || ' ' || tr.lastname as trainer, count(f.*)::int as feedbacks, round(avg(f.rating), 2)::text as rating,
+          string_agg(f.comment, ' | ' order by f.comment) as comments
         from trainers tr left join training_feedback f on f.trainer_id = tr.id and f.training_id = @p1 where tr.id = @p0 group by tr.id", p.TrainerId, p.TrainingEventId);
       return BOFiles.Store(p.RequestingUser.Mandator.Id, "Feedback " + report.Rows[0]["trainer"] + ".csv", BOFiles.Csv(report, 0));
     }

@@ -73,7 +73,8 @@ namespace Veldabex.Jobs.Tests
       Assert.Equal(new[] { "ParticipantMsTeamsTrainingReminder:bo@acme.test", "ParticipantTrainingReminder:ann@acme.test" }, Mails());
       var body = TestDb.Table("select subject, body from mails where user_id = 2").Rows[0];
       Assert.Equal("First Aid", body["subject"]);
-      Assert.StartsWith("ParticipantTrainingReminder First Aid " + DateTime.Now.AddHours(20).ToString("dd.MM.yyyy HH:mm"), body["body"].ToString());
+      var start = (DateTime)TestDb.Table("select startDate from trainings").Rows[0][0];
+      Assert.StartsWith("ParticipantTrainingReminder First Aid " + start.ToString("dd.MM.yyyy HH:mm"), body["body"].ToString());
     }
 
     [Fact]
