@@ -111,6 +111,7 @@ namespace Veldabex.BizObjects.Mail
     private readonly IMailContext _context;
     private readonly IMessagePlaceholderCombiner _combiner;
     private readonly string _fromAddress;
+    private readonly Guid? _sourceId;
     protected string Subject, Body, RecipientEmail;
 
     public CoordinatedMailSender(string key, IMailContext context, IMessagePlaceholderCombiner placeholderCombiner, Guid? sourceId = null, string fromAddress = null)
@@ -119,6 +120,7 @@ namespace Veldabex.BizObjects.Mail
       _context = context;
       _combiner = placeholderCombiner;
       _fromAddress = fromAddress;
+      _sourceId = sourceId;
     }
 
     public virtual Result SendEmail(MailRecipient recipient, string cc = null, int? recipientUserId = null, int? affectedExecutingUserId = null, string bcc = null, IMailAttachmentGenerator attachmentGenerator = null)
@@ -138,8 +140,8 @@ namespace Veldabex.BizObjects.Mail
       object copy;
       _context.Values.TryGetValue("mailCC", out copy);
       var body = Regex.Replace(Body ?? template["body"].ToString(), @"\[START_ENTRY\].*?\[END_ENTRY\]", "", RegexOptions.Singleline);
-      Sql.Run("insert into mails (mandator_id, codekey, mailTo, mailFrom, mailCC, mailBCC, subject, body, attachmentIds) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
-        mandator.Id, _key, address, _fromAddress, cc ?? copy as string, bcc, _combiner.Combine(Subject ?? template["subject"].ToString(), false), _combiner.Combine(body, true),
+      Sql.Run("insert into mails (mandator_id, codekey, user_id, source_id, mailTo, mailFrom, mailCC, mailBCC, subject, body, attachmentIds) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
+        mandator.Id, _key, userId, _sourceId, address, _fromAddress, cc ?? copy as string, bcc, _combiner.Combine(Subject ?? template["subject"].ToString(), false), _combiner.Combine(body, true),
         attachmentGenerator == null ? null : string.Join(",", attachmentGenerator.GenerateAttachments()));
       return Result.Ok();
     }
