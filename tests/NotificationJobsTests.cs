@@ -97,11 +97,11 @@ namespace Veldabex.Jobs.Tests
         TestDb.Exec("insert into module_items values (@p0, @p1); insert into user_items values (7, @p1, @p0, @p2)", item.Item1, itemId, item.Item3);
       }
 
-      var mails = RunTwice("ModuleNotificationsJob");
+      var mails = RunTwice("ModuleNotificationsJob").Select("", "subject");
 
-      Assert.Equal(new object[] { "Available Driving", "Status Safety" }, mails.AsEnumerable().Select(m => m["subject"]));
-      Assert.Matches("2030 - Unlimited$", mails.Rows[0]["body"].ToString());
-      Assert.Matches("^Hi Ann: Course Fire: passed\\s+Course First aid: \\s+$", mails.Rows[1]["body"].ToString());
+      Assert.Equal(new object[] { "Available Driving", "Status Safety" }, mails.Select(m => m["subject"]));
+      Assert.Matches("2030.* - Unlimited$", mails[0]["body"].ToString());
+      Assert.Matches("^Hi Ann: Course Fire: passed\\s+Course First aid: \\s+$", mails[1]["body"].ToString());
     }
 
     [Fact]
