@@ -47,9 +47,9 @@ namespace Veldabex.Jobs.Tests
       TestDb.Exec("insert into training_users (training_id, user_id, status, attendance, nights, expectation, participated) select @p0, * from (values " + values + ") v", training);
     }
 
-    private static string[] Mails(string where = "true")
+    private static string[] Mails()
     {
-      return TestDb.Table("select codekey, user_id, mailTo from mails where " + where + " order by codekey, user_id").AsEnumerable()
+      return TestDb.Table("select codekey, user_id, mailTo from mails order by codekey, user_id").AsEnumerable()
         .Select(r => r[0].ToString().Replace("Jobs.ProcessTrainingNotifications.", "") + ":" + r[2]).ToArray();
     }
 
