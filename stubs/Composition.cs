@@ -48,7 +48,7 @@ namespace Veldabex.BizObjects.Mail
       }
     }
 
-    public IDictionary<string, string> CustomPlaceholders(T context)
+    public virtual IDictionary<string, string> CustomPlaceholders(T context)
     {
       return _custom;
     }
@@ -127,7 +127,7 @@ namespace Veldabex.BizObjects.Mail
     {
       var mandator = BOMandator.GetMandator(_context.MandatorId);
       var userId = recipientUserId ?? recipient.UserId;
-      var address = new[] { RecipientEmail, recipient.Email, Sql.Scalar("select email from users where id = @p0", userId) as string }.FirstOrDefault(a => !string.IsNullOrWhiteSpace(a));
+      var address = new[] { RecipientEmail, recipient.Email, _combiner.Combine("{mailTo}", false).Replace("{mailTo}", ""), Sql.Scalar("select email from users where id = @p0", userId) as string }.FirstOrDefault(a => !string.IsNullOrWhiteSpace(a));
       var template = Subject != null && Body != null ? null : RefactoredVeldabexMailMessage.FindTemplate(mandator, recipient.LanguageId, _key, null);
       if (template == null && (Subject == null || Body == null))
       {
@@ -202,8 +202,22 @@ namespace Veldabex.BizObjects.Mail
     {
     }
 
+    private readonly bool _sendToManyReceivers;
+
     public TrainingNotificationMailFactory(KeyValuePair<string, string>? customPart, bool sendToManyReceivers) : base(customPart)
     {
+      _sendToManyReceivers = sendToManyReceivers;
+    }
+
+    /// <summary>A mail to many receivers goes to the recipients that the mandator's settings name for training status mails.</summary>
+    public override IDictionary<string, string> CustomPlaceholders(ITrainingNotificationContext context)
+    {
+      var placeholders = new Dictionary<string, string>(base.CustomPlaceholders(context));
+      if (_sendToManyReceivers)
+      {
+        placeholders["mailTo"] = BOMandator.GetMandator(context.MandatorId).GetSetting("TrainingStatusMailRecipients");
+      }
+      return placeholders;
     }
   }
 

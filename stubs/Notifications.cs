@@ -168,7 +168,7 @@ namespace Veldabex.BizObjects
     public static string GetLinkBaseUrl(string host, string protocolAfterLogin, string baseUrl, string instanceLink, string path, bool ignoreLinkHost)
     {
       var root = ignoreLinkHost || string.IsNullOrEmpty(host) ? baseUrl : (protocolAfterLogin ?? "https") + "://" + host;
-      return string.Join("/", new[] { root, instanceLink, path }.Where(s => !string.IsNullOrEmpty(s)).Select(s => s.Trim('/'))) + "/";
+      return string.Join("/", new[] { root, instanceLink, path }.Where(s => !string.IsNullOrEmpty(s)).Select(s => s.Trim('/')));
     }
   }
 

@@ -126,10 +126,12 @@ namespace Veldabex.Jobs.Tests
     }
 
     [Fact]
-    public void AutoReleaseGivesBackTheSeatsThatTheBookingsOfEachPoolLeaveFree()
+    public void SeatsGoToTheStatusRecipientsAndAutoReleaseGivesBackTheSeatsThatEachPoolLeavesFree()
     {
-      Notifications("AutoRelease");
-      TestDb.Exec("insert into mandator_settings (mandator_id, key, value) values (@p0, 'TrainingNotificationsBookedParticipantsWeeks', '4')", _m);
+      Notifications("Seats,AutoRelease");
+      TestDb.Exec("insert into mail_templates (codekey, subject, body) values ('Jobs.ProcessTrainingNotifications.SeatsHost', '{title}', '{mandatorsSeats}')");
+      TestDb.Exec(@"insert into mandator_settings (mandator_id, key, value) values (@p0, 'TrainingNotificationsBookedParticipantsWeeks', '4'),
+        (@p0, 'TrainingNotificationsSeatsWeeks', '4'), (@p0, 'TrainingStatusMailRecipients', 'host@acme.test;desk@acme.test')", _m);
       var ouA = (Guid)TestDb.Table("insert into organisation_units (mandator_id, name) values (@p0, 'A') returning id", _m).Rows[0]["id"];
       var ouB = (Guid)TestDb.Table("insert into organisation_units (mandator_id, name) values (@p0, 'B') returning id", _m).Rows[0]["id"];
       TestDb.Exec("update users set organisationUnit_id = @p0 where id = 3", ouA);
@@ -145,6 +147,8 @@ namespace Veldabex.Jobs.Tests
       var seats = TestDb.Table("select organisationUnit_id, seatCount, releasedSeats from training_seats order by seatCount desc").AsEnumerable()
         .Select(r => (r[0].Equals(_m) ? "M" : r[0].Equals(ouA) ? "A" : "B") + r[1] + "/" + r[2]).ToArray();
       Assert.Equal(new[] { "M3/7", "A1/4", "B0/0" }, seats);
+      Assert.Equal(new[] { "SeatsHost:host@acme.test;desk@acme.test" }, Mails());
+      Assert.Contains("<b>Acme\\A</b>\nPlätze: 5, gebucht: 1, frei: 4", TestDb.Table("select body from mails").Rows[0][0].ToString());
     }
 
     [Fact]
