@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Text;
 using Veldabex.BizObjects.CalendarYearlyCertification;
 using Veldabex.BizObjects.Tas.Export;
 using Veldabex.Core;
@@ -410,8 +409,7 @@ namespace Veldabex.BizObjects.Tas.Export
         var notifications = p.notifications.Where(n => n.ItemId == p.itemId && p.userIds.Contains(n.User.UserId.Value)).ToList();
         var lines = new[] { "Lastname;Firstname;Email;Reminder" }.Concat(notifications.Select(n => string.Join(";", n.User.LastName, n.User.FirstName, n.User.BusinessEmail,
           (n.ExpirationActions & (int)BOExpiredItems.ExpirationAction.CalendarYearlySecondReminder) != 0 ? "Second" : "First")));
-        id = (Guid)Sql.Scalar("insert into files (mandator_id, filename, mimeType, filedata) values (@p0, @p1, 'text/csv', @p2) returning id",
-          p.mandator.Id, notifications[0].ItemTitle + ".csv", Encoding.UTF8.GetBytes(string.Join("\r\n", lines)));
+        id = BOFiles.Store(p.mandator.Id, notifications[0].ItemTitle + ".csv", string.Join("\r\n", lines));
         p.fileIds[p.userIds] = id;
       }
       return id;

@@ -44,6 +44,12 @@ namespace Veldabex.BizObjects
     {
       return Sql.Row("select * from files where id = @p0", fileId);
     }
+
+    internal static Guid Store(Guid mandatorId, string fileName, string text)
+    {
+      return (Guid)Sql.Scalar("insert into files (mandator_id, filename, mimeType, filedata) values (@p0, @p1, 'text/csv', @p2) returning id",
+        mandatorId, fileName, Encoding.UTF8.GetBytes(text));
+    }
   }
 
   public static class Cryptor

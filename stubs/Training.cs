@@ -402,12 +402,6 @@ namespace Veldabex.BizObjects
 
   public static partial class BOFiles
   {
-    internal static Guid Store(Guid mandatorId, string fileName, string text)
-    {
-      return (Guid)Sql.Scalar("insert into files (mandator_id, filename, mimeType, filedata) values (@p0, @p1, 'text/csv', @p2) returning id",
-        mandatorId, fileName, Encoding.UTF8.GetBytes(text));
-    }
-
     internal static string Csv(DataTable table, int startColumn)
     {
       var columns = table.Columns.Cast<DataColumn>().Skip(startColumn).ToList();
