@@ -137,11 +137,12 @@ namespace Veldabex.BizObjects.Mail
       {
         return Fail(string.Format("No mail address for '{0}' to user {1}", _key, userId));
       }
-      object copy;
+      object copy, sourceId;
       _context.Values.TryGetValue("mailCC", out copy);
+      _context.Values.TryGetValue("sourceId", out sourceId);
       var body = Regex.Replace(Body ?? template["body"].ToString(), @"\[START_ENTRY\].*?\[END_ENTRY\]", "", RegexOptions.Singleline);
       Sql.Run("insert into mails (mandator_id, codekey, user_id, source_id, mailTo, mailFrom, mailCC, mailBCC, subject, body, attachmentIds) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
-        mandator.Id, _key, userId, _sourceId, address, _fromAddress, cc ?? copy as string, bcc, _combiner.Combine(Subject ?? template["subject"].ToString(), false), _combiner.Combine(body, true),
+        mandator.Id, _key, userId, _sourceId ?? sourceId as Guid?, address, _fromAddress, cc ?? copy as string, bcc, _combiner.Combine(Subject ?? template["subject"].ToString(), false), _combiner.Combine(body, true),
         attachmentGenerator == null ? null : string.Join(",", attachmentGenerator.GenerateAttachments()));
       return Result.Ok();
     }
@@ -462,7 +463,7 @@ namespace Veldabex.BizObjects.Mail.ContextData
   public class UserRatingContext : MailContext, IUserRatingContext
   {
     public UserRatingContext(string link, string title, Guid mandatorId, Guid itemId, UserBasicDetails user, Guid sourceId)
-      : base(mandatorId, "link", link, "title", title, "itemId", itemId, "user", user)
+      : base(mandatorId, "link", link, "title", title, "itemId", itemId, "user", user, "sourceId", sourceId)
     {
     }
   }

@@ -113,7 +113,7 @@ namespace Veldabex.Jobs.Tests
       TestDb.Exec(@"insert into user_items (user_id, item_id, status) select 7, unnest(@p0), 2; insert into item_ratings values (7, @p3, 4);
         insert into mails (codekey, user_id, source_id, created) values ('Learner.Curriculum.Main.User.Command.COMPLETE', 7, @p2, localtimestamp - interval '8 days')", items.ToArray(), items[0], items[1], items[2]);
 
-      TestDb.RunJob("Veldabex.Jobs.JobsLib.RatingNotificationEmailJob");
+      RunTwice("RatingNotificationEmailJob");
 
       var mails = TestDb.Table("select * from mails where subject is not null order by subject");
       Assert.Equal(new object[] { "Rate A", "Still rate B" }, mails.AsEnumerable().Select(m => m["subject"]));
