@@ -141,9 +141,14 @@ namespace Veldabex.BizObjects.Mail
       _context.Values.TryGetValue("mailCC", out copy);
       _context.Values.TryGetValue("sourceId", out sourceId);
       var body = Regex.Replace(Body ?? template["body"].ToString(), @"\[START_ENTRY\].*?\[END_ENTRY\]", "", RegexOptions.Singleline);
+      var attachments = attachmentGenerator == null ? null : attachmentGenerator.GenerateAttachments();
+      if (attachmentGenerator is TrainingActionAttachmentFeedbackGenerator)
+      {
+        body = body.Replace("{attachmentFeedbackResult}", BOFiles.SelectFile(attachments[0])["filename"].ToString());
+      }
       Sql.Run("insert into mails (mandator_id, codekey, user_id, source_id, mailTo, mailFrom, mailCC, mailBCC, subject, body, attachmentIds) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
         mandator.Id, _key, userId, _sourceId ?? sourceId as Guid?, address, _fromAddress, cc ?? copy as string, bcc, _combiner.Combine(Subject ?? template["subject"].ToString(), false), _combiner.Combine(body, true),
-        attachmentGenerator == null ? null : string.Join(",", attachmentGenerator.GenerateAttachments()));
+        attachments == null ? null : string.Join(",", attachments));
       return Result.Ok();
     }
 

@@ -169,6 +169,7 @@ namespace Veldabex.Jobs.Tests
       Assert.Equal(new[] { "FeedbackCompleted:tom@x.test" }, Mails());
       var report = TestDb.Table("select filedata from files f join mails m on m.attachmentIds = f.id::text").Rows[0][0];
       Assert.Equal("trainer;feedbacks;rating;comments\nTom Teach;2;3.00;clear | fast\n", Encoding.UTF8.GetString((byte[])report));
+      Assert.Equal("Feedback Tom Teach.csv", TestDb.Table("select body from mails").Rows[0][0]);
 
       TestDb.Exec("insert into training_feedback (training_id, trainer_id, user_id, rating) values (@p0, @p1, 3, 3)", training, trainers[1]);
       Run();
