@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -146,9 +147,10 @@ namespace Veldabex.BizObjects.Mail
       {
         body = body.Replace("{attachmentFeedbackResult}", BOFiles.SelectFile(attachments[0])["filename"].ToString());
       }
+      var dateFormat = mandator.ResourceString(recipient.LanguageId, "ShortDateFormatString");
       Sql.Run("insert into mails (mandator_id, codekey, user_id, source_id, mailTo, mailFrom, mailCC, mailBCC, subject, body, attachmentIds) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
-        mandator.Id, _key, userId, _sourceId ?? sourceId as Guid?, address, _fromAddress, cc ?? copy as string, bcc, _combiner.Combine(Subject ?? template["subject"].ToString(), false), _combiner.Combine(body, true),
-        attachments == null ? null : string.Join(",", attachments));
+        mandator.Id, _key, userId, _sourceId ?? sourceId as Guid?, address, _fromAddress, cc ?? copy as string, bcc, _combiner.Combine(Subject ?? template["subject"].ToString(), false, dateFormat),
+        _combiner.Combine(body, true, dateFormat), attachments == null ? null : string.Join(",", attachments));
       return Result.Ok();
     }
 
@@ -239,18 +241,18 @@ namespace Veldabex.BizObjects.Mail.Placeholders
 {
   public interface IMessagePlaceholderCombiner
   {
-    string Combine(string text, bool isBody);
+    string Combine(string text, bool isBody, string dateFormat = null);
   }
 
-  /// <summary>Fills {placeholders} from the context's values by name and the factory's custom ones; unknown ones stay.</summary>
+  /// <summary>Fills {placeholders} from the context's values by name, dates in the given format, and the factory's custom ones; unknown ones stay.</summary>
   public class MessagePlaceholderCombiner<T> : IMessagePlaceholderCombiner where T : IMailContext
   {
-    private readonly Dictionary<string, string> _values;
+    private readonly Dictionary<string, object> _values;
     private readonly List<string> _forced = new List<string>();
 
     public MessagePlaceholderCombiner(T context, IMailFactory<T> factory, ActionExecutingUser actionExecutingUser)
     {
-      _values = context.Values.ToDictionary(v => v.Key, v => v.Value is DateTime ? ((DateTime)v.Value).ToShortDateString() : Convert.ToString(v.Value), StringComparer.OrdinalIgnoreCase);
+      _values = new Dictionary<string, object>(context.Values, StringComparer.OrdinalIgnoreCase);
       foreach (var custom in factory.CustomPlaceholders(context))
       {
         _values[custom.Key] = custom.Value;
@@ -263,14 +265,15 @@ namespace Veldabex.BizObjects.Mail.Placeholders
       _forced.Add(placeholder);
     }
 
-    public string Combine(string text, bool isBody)
+    public string Combine(string text, bool isBody, string dateFormat = null)
     {
       if (isBody)
       {
         text += string.Concat(_forced.Where(f => !text.Contains("{" + f + "}")).Select(f => Environment.NewLine + "{" + f + "}"));
       }
-      string value;
-      return Regex.Replace(text, @"\{(\w+)\}", m => _values.TryGetValue(m.Groups[1].Value, out value) ? value : m.Value);
+      object value;
+      return Regex.Replace(text, @"\{(\w+)\}", m => !_values.TryGetValue(m.Groups[1].Value, out value) ? m.Value
+        : value is DateTime ? ((DateTime)value).ToString(dateFormat, CultureInfo.InvariantCulture) : Convert.ToString(value));
     }
   }
 }

@@ -73,7 +73,8 @@ namespace Veldabex.Jobs.Tests
     public void AlertsFollowTheAlertPeriodsOnceEachExceptForExcludedUsersAndMandatorsWithoutTheFeature()
     {
       var beta = Mandator("Beta");
-      Templates("ModuleItemStatusOverride.OverrideAlert.eLearning", "ModuleItemStatusOverride.FinalAlert.eLearning", "Requalification.Notification");
+      Templates("ModuleItemStatusOverride.OverrideAlert.eLearning", "ModuleItemStatusOverride.FinalAlert.eLearning");
+      Insert("mail_templates", "codekey, subject, body", "Requalification.Notification", "", "{requalificationDate}");
       var variant = Insert("mail_templates", "codekey, subject, body", "Alpha.FirstReminder", "first", "first");
       Users(_alpha, 1, 2, 3, 4);
       Users(beta, 5);
@@ -90,6 +91,7 @@ namespace Veldabex.Jobs.Tests
 
       Assert.Equal(new[] { "Alpha.FirstReminder u3@x", "ModuleItemStatusOverride.FinalAlert.eLearning u2@x", "ModuleItemStatusOverride.OverrideAlert.eLearning u1@x", "Requalification.Notification u1@x" },
         Mails().OrderBy(m => m));
+      Assert.Equal("01.01.2025", Column("select body from mails where codekey = 'Requalification.Notification'"));
       Assert.Equal(new object[] { 0, 2, 2, 0, 2 }, TestDb.Table("select status from user_items where certifiedDate is not null order by user_id").AsEnumerable().Select(r => r[0]));
       Assert.Equal(new object[] { true, false }, TestDb.Table("select readyForNewScore from user_items where lastScoreDate is not null order by user_id").AsEnumerable().Select(r => r[0]));
     }
@@ -141,10 +143,11 @@ namespace Veldabex.Jobs.Tests
     public void CalendarYearlyCertificationEndsBeginsAndRemindsUsersAndTheirManagers()
     {
       TestDb.Exec("insert into mandator_settings values (@p0, 'AdminTool.DefaultValues.CalendarYearlyRecertificationActive', 'true')", _alpha);
-      Templates("ModuleItemStatusOverride.OverrideAlert.eLearning", "ModuleItemStatusOverride.BeginNotification", "ModuleItemStatusOverride.FirstAlert.eLearning",
+      Templates("ModuleItemStatusOverride.OverrideAlert.eLearning", "ModuleItemStatusOverride.BeginNotification",
         "ModuleItemStatusOverride.FinalAlert.eLearning", "AdminTool.Re-Zertifizierung.ResponsiblePerson.Information");
+      Insert("mail_templates", "codekey, subject, body", "ModuleItemStatusOverride.FirstAlert.eLearning", "", "{executionDate}");
       Users(_alpha, 10, 11, 12, 13);
-      TestDb.Exec("update users set manager_id = 10, business_email = 'b' || id || '@x' where id <> 10; update users set business_email = null where id = 12; update users set business_email = 'boss@x' where id = 10");
+      TestDb.Exec("update users set manager_id = 10, business_email = 'b' || id || '@x' where id <> 10; update users set business_email = null, language_id = 1033 where id = 12; update users set business_email = 'boss@x' where id = 10");
       var item = Insert("items", "mandator_id, titleForLearners, certificationType, certYearlyStartYear, certYearlyInterval, firstAlertDays, finalAlertDays, managerReminderRecipients",
         _alpha, "Yearly", 2, (short)2020, (short)1, 30, 10, 1);
       TestDb.Exec("insert into user_items (user_id, item_id, status, certifiedDate) values (11, @p0, 2, '2024-05-01'), (12, @p0, 2, '2024-05-01'), (13, @p0, 2, '2025-01-01 10:00')", item);
@@ -163,6 +166,7 @@ namespace Veldabex.Jobs.Tests
       }
       Assert.Equal(new[] { "ModuleItemStatusOverride.FirstAlert.eLearning b11@x", "ModuleItemStatusOverride.FirstAlert.eLearning u12@x", "AdminTool.Re-Zertifizierung.ResponsiblePerson.Information boss@x",
         "ModuleItemStatusOverride.FinalAlert.eLearning b11@x", "ModuleItemStatusOverride.FinalAlert.eLearning u12@x", "AdminTool.Re-Zertifizierung.ResponsiblePerson.Information boss@x" }, Mails().Skip(3));
+      Assert.Equal(new object[] { "05.12.2025", "12/05/2025" }, TestDb.Table("select body from mails where codekey like '%FirstAlert%' order by mailTo").AsEnumerable().Select(r => r[0]));
       var file = TestDb.Table("select f.filename, f.filedata from mails m join files f on f.id::text = m.attachmentIds where m.mailTo = 'boss@x' order by m.created").Rows[1];
       Assert.Equal("Yearly.csv", file["filename"]);
       Assert.Equal("Lastname;Firstname;Email;Reminder\r\nL11;;b11@x;Second\r\nL12;;;Second", Encoding.UTF8.GetString((byte[])file["filedata"]));
