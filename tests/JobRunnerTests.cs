@@ -42,7 +42,7 @@ namespace Veldabex.Jobs.Tests
     public void UnknownTypeAndUnknownJobTypeAreRecorded()
     {
       var row = TestDb.RunJob("Veldabex.Jobs.NoSuchJob", "x=y", imageName: "/nowhere/none.dll");
-      Assert.Equal(0, row["resultCode"]);
+      Assert.Equal(-999, row["resultCode"]);
       Assert.StartsWith("result=Unable to create the veldabex job of type Veldabex.Jobs.NoSuchJob", row["resultMessage"].ToString());
 
       row = TestDb.RunJob("Veldabex.Jobs.TestJob", jobType: 7);

@@ -6,7 +6,7 @@ namespace Veldabex.Jobs
 {
   public class JobServiceControl
   {
-    private static string VeldabexGivenServiceName = string.Empty;
+    private static string VeldabexGivenServiceName = VeldabexJobsServiceNameDefault;
     public const string VeldabexJobsServiceNameDefault = "VeldabexJobs";
     public const string VeldabexJobAwayEvent = "VELDABEX_JOBS_WAKE_UP_EVENT";
 
@@ -28,11 +28,11 @@ namespace Veldabex.Jobs
       if (JobServiceControl.VeldabexGivenServiceName.Trim().Equals(string.Empty)) {
         JobServiceControl.VeldabexGivenServiceName = VeldabexJobsServiceNameDefault;
       }
-      ServiceController sc;
-      sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName);
-      if (sc.Status.Equals(ServiceControllerStatus.Stopped))
-        sc.Start();
-      sc.Dispose();
+      using (ServiceController sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName))
+      {
+        if (sc.Status.Equals(ServiceControllerStatus.Stopped))
+          sc.Start();
+      }
     }
 
 
@@ -54,10 +54,11 @@ namespace Veldabex.Jobs
       if (JobServiceControl.VeldabexGivenServiceName.Trim().Equals(string.Empty)) {
         JobServiceControl.VeldabexGivenServiceName = VeldabexJobsServiceNameDefault;
       }
-      ServiceController sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName);
-      if (sc.Status.Equals(ServiceControllerStatus.Running) || sc.Status.Equals(ServiceControllerStatus.Paused))
-        sc.Stop();
-      sc.Dispose();
+      using (ServiceController sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName))
+      {
+        if (sc.Status.Equals(ServiceControllerStatus.Running) || sc.Status.Equals(ServiceControllerStatus.Paused))
+          sc.Stop();
+      }
     }
 
     /// <summary>
@@ -78,11 +79,11 @@ namespace Veldabex.Jobs
       if (JobServiceControl.VeldabexGivenServiceName.Trim().Equals(string.Empty)) {
         JobServiceControl.VeldabexGivenServiceName = VeldabexJobsServiceNameDefault;
       }
-      ServiceController sc;
-      sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName);
-      if (sc.Status.Equals(ServiceControllerStatus.Paused))
-        sc.Continue();
-      sc.Dispose();
+      using (ServiceController sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName))
+      {
+        if (sc.Status.Equals(ServiceControllerStatus.Paused))
+          sc.Continue();
+      }
     }
 
     /// <summary>
@@ -102,10 +103,11 @@ namespace Veldabex.Jobs
       if (JobServiceControl.VeldabexGivenServiceName.Trim().Equals(string.Empty)) {
         JobServiceControl.VeldabexGivenServiceName = VeldabexJobsServiceNameDefault;
       }
-      ServiceController sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName);
-      if (sc.Status.Equals(ServiceControllerStatus.Running))
-        sc.Pause();
-      sc.Dispose();
+      using (ServiceController sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName))
+      {
+        if (sc.Status.Equals(ServiceControllerStatus.Running))
+          sc.Pause();
+      }
     }
 
     /// <summary>
@@ -117,7 +119,10 @@ namespace Veldabex.Jobs
       {
         try
         {
-          new ServiceController(JobServiceControl.VeldabexGivenServiceName);
+          using (var sc = new ServiceController(JobServiceControl.VeldabexGivenServiceName))
+          {
+            var status = sc.Status; // throws for a service that is not installed
+          }
         }
         catch
         {
@@ -164,10 +169,11 @@ namespace Veldabex.Jobs
       try
       {
         // try to get a handle of veldabex-jobs process event
-        var handle = EventWaitHandle.OpenExisting(JobServiceControl.VeldabexJobAwayEvent);
-
-        // signalize the handle
-        handle.Set();
+        using (var handle = EventWaitHandle.OpenExisting(JobServiceControl.VeldabexJobAwayEvent))
+        {
+          // signalize the handle
+          handle.Set();
+        }
       }
       catch (WaitHandleCannotBeOpenedException)
       {

@@ -169,7 +169,7 @@ namespace Veldabex.Jobs
       if (job == null)
       {
         var message = string.Format("Unable to create the veldabex job of type {0} provided by assembly {1}", typeName, assemblyName);
-        SetResult(id, 0, message, parameters, stopWatch);
+        SetResult(id, -999, message, parameters, stopWatch);
         log.Error(message);
         log.Debug("Currently loaded assemblies are:");
         foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
@@ -211,9 +211,11 @@ namespace Veldabex.Jobs
         var events = new WaitHandle[2];
         events[0] = _stopEvent;
         events[1] = new ManualResetEvent(false);
+        events[1].SafeWaitHandle.Dispose();
         events[1].SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(process.Handle, false);
 
         var i = WaitHandle.WaitAny(events);
+        events[1].Dispose();
         if (i == 0) //Event 'Job is stopped' has been set
         {
           process.Kill();
