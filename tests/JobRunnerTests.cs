@@ -16,7 +16,7 @@ namespace Veldabex.Jobs.Tests
     protected override void Run()
     {
       MandatorNames = Mandators.Select(m => m.Name).ToList();
-      Thread.Sleep(ErrorTimeSpan > 0 ? ErrorTimeSpan * 1000 + 500 : 0);
+      Thread.Sleep(ErrorTimeSpan * 1000 + 500);
       Exceeded = ExecutionExceeded;
     }
   }
@@ -94,13 +94,18 @@ namespace Veldabex.Jobs.Tests
     }
 
     [Fact]
-    public void AJobPastItsErrorTimeSpanIsMarkedExceeded()
+    public void AJobPastItsErrorTimeSpanOrStoppedIsMarkedExceeded()
     {
       TestDb.Exec("insert into jobs (name, typeName, errorTimeSpan) values ('slow', @p0, 1)", typeof(ProbeJob).FullName);
       using (var processJobs = new ProcessJobs(1, TestDb.ConnectionString, new ManualResetEvent(false)))
       {
         processJobs.ProcessOne();
       }
+      Assert.True(ProbeJob.Exceeded);
+
+      TestDb.RunJob(typeof(ProbeJob).FullName);
+      Assert.False(ProbeJob.Exceeded);
+      TestDb.RunJob(typeof(ProbeJob).FullName, stopEvent: new ManualResetEvent(true));
       Assert.True(ProbeJob.Exceeded);
     }
   }

@@ -75,6 +75,7 @@ namespace Veldabex.Jobs.JobsLib
       StopWatch sw = new StopWatch();
       log.InfoFormat("Start processing '{0}' task at: {1}", _derivedClass, DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
       string oldSqlConnStr = Database.SqlConnString;
+      RegisteredWaitHandle stopWait = ThreadPool.RegisterWaitForSingleObject(stopJob, (state, timedOut) => _cancelJob = true, null, Timeout.Infinite, true);
       try
       {
         ParseParameters(parameters);
@@ -98,6 +99,7 @@ namespace Veldabex.Jobs.JobsLib
       }
       if (_cancelTimer != null)
         _cancelTimer.Stop();
+      stopWait.Unregister(null);
       if ((_warnTimeSpan > 0) && ((sw.TimeTaken / 1000) >= _warnTimeSpan))
       {
         warnLogger.WarnFormat("Processing JobsEngine logic '{0}' took {1} seconds more than the Warning defined runtime limitation of {2} seconds"
@@ -197,7 +199,7 @@ namespace Veldabex.Jobs.JobsLib
       set { _errorTimeSpan = value; }
     }
     /// <summary>
-    /// Returns true if the execution time of this job exceeds its limit, else false
+    /// Returns true if the execution time of this job exceeds its limit or the job is stopped, else false
     /// </summary>
     public bool ExecutionExceeded
     {
