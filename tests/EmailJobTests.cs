@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 using log4net.Appender;
 using log4net.Config;
@@ -113,6 +114,18 @@ namespace Veldabex.Jobs.Tests
       Assert.Equal(new[] { "training.ics" }, Attachments(mail));
       Assert.Equal(new[] { "anna@x.test; bert@x.test|cleo@x.test|dora@x.test|HR Team|Hello|Test.Mail", "emil@x.test|||noreply@veldabex.local|Hello|Test.Mail" },
         TestDb.Table("select concat_ws('|', mailTo, mailCC, mailBCC, sender, subject, codekey) from mail_notifications order by sender").Rows.Cast<DataRow>().Select(r => r[0]));
+    }
+
+    [Fact]
+    public void TheJobFailsWhenItCannotFetchTheMails()
+    {
+      TestDb.Exec("drop table mails cascade");
+
+      // the set stop event ends the job's loop once the first fetch is done
+      var job = TestDb.RunJob("Veldabex.Jobs.JobsLib.EmailJob", stopEvent: new ManualResetEvent(true));
+
+      Assert.Equal(-999, job["resultCode"]);
+      Assert.StartsWith("result=42P01", job["resultMessage"].ToString());
     }
 
     [Fact]

@@ -52,7 +52,7 @@ namespace Veldabex.Jobs.JobsLib
             catch (Exception e)
             {
                 log.Error("Caught exception while executing job - job terminated", e);
-                throw e;
+                throw;
             }
         }
 
@@ -104,6 +104,7 @@ namespace Veldabex.Jobs.JobsLib
                 {
                     Guid id = (Guid)dr["id"];
                     MailMessage msg = null;
+                    SmtpClient client = null;
                     try //mail message
                     {
                         string to = dr["mailTo"].ToString();
@@ -211,7 +212,7 @@ namespace Veldabex.Jobs.JobsLib
 				            }
 			            }
 
-                        SmtpClient client = (SmtpClient)MailFactories.SmtpClientInstance(mailType, ConfigurationManager.AppSettings["MailSmtpServer"]);
+                        client = (SmtpClient)MailFactories.SmtpClientInstance(mailType, ConfigurationManager.AppSettings["MailSmtpServer"]);
 
                         // Read / decrypt credentials to access smtp server
 
@@ -258,14 +259,16 @@ namespace Veldabex.Jobs.JobsLib
                     {
                         if (msg != null)
                             msg.Dispose();
+                        if (client != null)
+                            client.Dispose();
                     }
                 }
             }
             catch (Exception e)
             {
                 log.Error(e);
-                // As we do not re-try sending the mail we just continue sending any remaining messages
-                // in toSend
+                // The mails can't be fetched or their results can't be stored: the job fails
+                throw;
             }
             finally
             {
@@ -399,7 +402,7 @@ namespace Veldabex.Jobs.JobsLib
                     {
                         string filename = attachmentRow["filename"].ToString();
                         string mimeType = attachmentRow["mimeType"].ToString();
-                        byte[] data = (byte[])attachmentRow["filedata"];
+                        byte[] data = attachmentRow["filedata"] as byte[];
 
                         if (data != null)
                             _attachments[id] = new AttachmentData(filename, mimeType, data);
