@@ -178,5 +178,42 @@ namespace Veldabex.Jobs.Tests
       Assert.Equal(new[] { "FeedbackCompleted:tom@x.test", "FeedbackCompleted:una@x.test" }, Mails());
       Assert.Equal(2, TestDb.Table("select * from training_notifications where done").Rows.Count);
     }
+
+    [Fact]
+    public void FeedbackMailsOfAMultiMandatorTrainingLinkToEachUsersOwnMandator()
+    {
+      var other = TestDb.Table("select id from mandators where name = 'Other'").Rows[0][0];
+      TestDb.Exec(@"insert into users (id, mandator_id, firstname, lastname, email) values (5, @p0, 'Eve', 'Oz', 'eve@other.test');
+        insert into mandator_settings (mandator_id, key, value) values (@p0, 'BaseVeldabexUrl', 'http://lms.other.test/');
+        insert into mail_templates (codekey, subject, body) values ('Jobs.ProcessTrainingNotifications.FeedbackExecute', 'Execute', '{feedbackURL}'),
+          ('Jobs.ProcessTrainingNotifications.FeedbackReminder', 'Reminder', '{feedbackURL}')", other);
+      Notifications("FeedbackExecute,FeedbackReminder");
+      var training = Training("-3 days", "-2 days");
+      Users(training, "(2, 2, 1, 0, null, true), (5, 2, 1, 0, null, true)");
+      TestDb.Exec("insert into trainers (firstname, lastname, email) values ('Tom', 'Teach', 'tom@x.test'); insert into training_trainers (training_id, trainer_id) select @p0, id from trainers", training);
+
+      Run();
+
+      var mails = TestDb.Table("select m.subject, m.body, u.mandator_id from mails m join users u on u.id = m.user_id order by m.subject, u.id").AsEnumerable().ToArray();
+      Assert.Equal(new object[] { "Execute", "Execute", "Reminder", "Reminder" }, mails.Select(m => m["subject"]));
+      foreach (var mail in mails)
+      {
+        Assert.Contains((mail["mandator_id"].Equals(_m) ? "http://lms.acme.test" : "http://lms.other.test") + "/Desktop.aspx?room=Curriculum&subroom=TrainingInfo&item_id=" + training + "&mandator_id=" + mail["mandator_id"], mail["body"].ToString());
+      }
+    }
+
+    [Fact]
+    public void AMandatorWhoseNotificationsFailFailsTheJobAfterTheOtherMandatorsHadTheirs()
+    {
+      TestDb.Exec("insert into mandators (name) values ('Ace'); insert into mandator_settings (mandator_id, key, value) select id, 'TrainingNotificationsPull', 'NoSuchNotification' from mandators where name = 'Ace'");
+      Notifications("TrainingStartReminder");
+      Templates("ParticipantTrainingReminder");
+      Users(Training("12 hours", "13 hours"), "(2, 2, 1, 0, null, false)");
+
+      var job = TestDb.RunJob(Job);
+
+      Assert.Equal(-999, job["resultCode"]);
+      Assert.Equal(new[] { "ParticipantTrainingReminder:ann@acme.test" }, Mails());
+    }
   }
 }

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using System.Net.Mail;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using Export.ParticipantList;
 using log4net;
@@ -87,7 +88,7 @@ namespace Veldabex.Jobs.JobsLib
          catch (Exception e)
          {
             log.Error("Caught exception while executing job - job terminated", e);
-            throw e;
+            throw;
          }
       }
 
@@ -128,39 +129,44 @@ namespace Veldabex.Jobs.JobsLib
             throw new ApplicationException(e.InnerException.Message);
          }
 
+         ExceptionDispatchInfo failure = null;
          try
          {
             foreach (DataRow dr in mandators.Rows)
             {
-               Guid mandatorId = (Guid)dr["id"];
-               Mandator mandator = Veldabex.BizObjects.BOMandator.GetMandator(mandatorId);
+               try
+               {
+                  Guid mandatorId = (Guid)dr["id"];
+                  Mandator mandator = Veldabex.BizObjects.BOMandator.GetMandator(mandatorId);
 
-               log.DebugFormat("Using configuration of mandator {0}, BaseVeldabexUrl={1}",
-                  mandator.Name, mandator.BaseVeldabexUrl);
-               log.DebugFormat("Mandator {0} has configurations: TrainingNotificationsPull={1}, TrainingNotificationsPush={2}",
-                  dr["name"],
-                  BOTraining.GetNotificationTypeStringList(mandator.TrainingNotificationsPull),
-                  BOTraining.GetNotificationTypeStringList(mandator.TrainingNotificationsPush));
+                  log.DebugFormat("Using configuration of mandator {0}, BaseVeldabexUrl={1}",
+                     mandator.Name, mandator.BaseVeldabexUrl);
+                  log.DebugFormat("Mandator {0} has configurations: TrainingNotificationsPull={1}, TrainingNotificationsPush={2}",
+                     dr["name"],
+                     BOTraining.GetNotificationTypeStringList(mandator.TrainingNotificationsPull),
+                     BOTraining.GetNotificationTypeStringList(mandator.TrainingNotificationsPush));
 
-               StopWatch sw = new StopWatch();
-               BOTraining.InitializeTrainingNotifications(mandatorId, BOTraining.WorkflowType.Pull, mandator.TrainingNotificationsPull, mandator.TrainingsMultiMandator);
-               sw.EndTick(log, "Initializing pull training notifications took: ", 3000);
+                  StopWatch sw = new StopWatch();
+                  BOTraining.InitializeTrainingNotifications(mandatorId, BOTraining.WorkflowType.Pull, mandator.TrainingNotificationsPull, mandator.TrainingsMultiMandator);
+                  sw.EndTick(log, "Initializing pull training notifications took: ", 3000);
 
-               sw = new StopWatch();
-               BOTraining.InitializeTrainingNotifications(mandatorId, BOTraining.WorkflowType.Push, mandator.TrainingNotificationsPush, mandator.TrainingsMultiMandator);
-               sw.EndTick(log, "Initializing push training notifications took: ", 3000);
+                  sw = new StopWatch();
+                  BOTraining.InitializeTrainingNotifications(mandatorId, BOTraining.WorkflowType.Push, mandator.TrainingNotificationsPush, mandator.TrainingsMultiMandator);
+                  sw.EndTick(log, "Initializing push training notifications took: ", 3000);
 
-               HandleTrainingNotifications(mandator, BOTraining.WorkflowType.Pull);
-               HandleTrainingNotifications(mandator, BOTraining.WorkflowType.Push);
+                  HandleTrainingNotifications(mandator, BOTraining.WorkflowType.Pull);
+                  HandleTrainingNotifications(mandator, BOTraining.WorkflowType.Push);
+               }
+               catch (Exception ex)
+               {
+                  log.Error("Error handling training notifications: " + ex);
+                  failure = ExceptionDispatchInfo.Capture(ex);
+               }
             }
             if (ParameterMandator != null)
                log.InfoFormat("Handling training notifications for mandator {0} completed", ParameterMandator.Name);
             else
                log.Info("Handling training notifications for all mandators completed");
-         }
-         catch (Exception ex)
-         {
-            log.Error("Error handling training notifications: " + ex);
          }
          finally
          {
@@ -168,6 +174,8 @@ namespace Veldabex.Jobs.JobsLib
                mandators.Dispose();
          }
 
+         // a mandator whose notifications failed fails the job, after the other mandators had theirs
+         failure?.Throw();
          return true;
       }
 
@@ -692,6 +700,7 @@ namespace Veldabex.Jobs.JobsLib
          DataTable trainingUsersFeedbackStatus = BOTraining.GetTrainingUsersFeedbackStatus(trainingID, mandator.Id, true, BOTraining.NotificationType.FeedbackExecute, mandator.TrainingsRequireParticipationForPoll);
          foreach (DataRow row in trainingUsersFeedbackStatus.Rows)
          {
+            mandator = Veldabex.BizObjects.BOMandator.GetMandator((Guid)row["mandator_id"]);
             int pollsExecuted = Convert.ToInt32(row["pollsExecuted"]);
             int maxPolls = Convert.ToInt32(row["maxPolls"]);
             int language = CommonHelper.GetInt(row["Language_ID"], mandator.DefaultLanguageId);
@@ -699,7 +708,6 @@ namespace Veldabex.Jobs.JobsLib
             string feedbackTitle = GetFeedbackLink(mandator, trainingID, title, instanceLink);
             if (maxPolls > pollsExecuted)
             {
-               mandator = Veldabex.BizObjects.BOMandator.GetMandator((Guid)row["mandator_id"]);
                SendMail(false, mandator, (int)row["user_id"], "Jobs.ProcessTrainingNotifications.FeedbackExecute", language, trainingID, title, startDate, endDate, "feedbackURL", feedbackTitle, "");
             }
          }
@@ -721,14 +729,15 @@ namespace Veldabex.Jobs.JobsLib
             int userId = CommonHelper.GetInt(p["intUserCn"], 0);
             int language = CommonHelper.GetInt(p["Language_ID"], 1031); // LANG_DE
                                                                         // Template of mail tp send
+            string userMailCodeKey = mailCodeKey;
             if (isHybridTraining)
             {
                if (CommonHelper.GetInt(p["attendance"], -1) == 2) // VIRTUAL = 2
-                  mailCodeKey = "Jobs.ProcessTrainingNotifications.ParticipantMsTeamsTrainingReminder";
+                  userMailCodeKey = "Jobs.ProcessTrainingNotifications.ParticipantMsTeamsTrainingReminder";
                else if (CommonHelper.GetInt(p["attendance"], -1) == 1) //LOCAL = 1)
-                  mailCodeKey = "Jobs.ProcessTrainingNotifications.ParticipantTrainingReminder";
+                  userMailCodeKey = "Jobs.ProcessTrainingNotifications.ParticipantTrainingReminder";
             }
-            SendMail(false, mandator, userId, mailCodeKey, language, trainingID, title, startDate, endDate, string.Empty, string.Empty, string.Empty);
+            SendMail(false, mandator, userId, userMailCodeKey, language, trainingID, title, startDate, endDate, string.Empty, string.Empty, string.Empty);
          }
       }
 
@@ -775,6 +784,7 @@ namespace Veldabex.Jobs.JobsLib
          DataTable trainingUsersFeedbackStatus = BOTraining.GetTrainingUsersFeedbackStatus(trainingID, mandator.Id, true, BOTraining.NotificationType.ExecuteCompletedPerMandator, mandator.TrainingsRequireParticipationForPoll);
          foreach (DataRow row in trainingUsersFeedbackStatus.Rows)
          {
+            mandator = Veldabex.BizObjects.BOMandator.GetMandator((Guid)row["mandator_id"]);
             int pollsExecuted = Convert.ToInt32(row["pollsExecuted"]);
             int maxPolls = Convert.ToInt32(row["maxPolls"]);
             int language = CommonHelper.GetInt(row["Language_ID"], mandator.DefaultLanguageId);
@@ -782,7 +792,6 @@ namespace Veldabex.Jobs.JobsLib
             string feedbackTitle = GetFeedbackLink(mandator, trainingID, title, instanceLink);
             if (maxPolls > pollsExecuted)
             {
-               mandator = Veldabex.BizObjects.BOMandator.GetMandator((Guid)row["mandator_id"]);
                SendMail(false, mandator, (int)row["user_id"], "Jobs.ProcessTrainingNotifications.FeedbackReminder", language, trainingID, title, startDate, endDate, "feedbackURL", feedbackTitle, "");
             }
          }
