@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using log4net.Appender;
+using log4net.Core;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.Mail.AttachmentGenerators;
@@ -13,11 +15,18 @@ namespace Veldabex.Jobs.Tests
 {
   public class NotificationJobsTests
   {
+    private static readonly MemoryAppender Log = new MemoryAppender();
     private readonly Guid _mandatorId;
+
+    static NotificationJobsTests()
+    {
+      log4net.Config.BasicConfigurator.Configure(Log);
+    }
 
     public NotificationJobsTests()
     {
       TestDb.Reset();
+      Log.Clear();
       _mandatorId = (Guid)TestDb.Table("insert into mandators (name) values ('Alpha') returning id").Rows[0]["id"];
       TestDb.Exec(@"insert into mandator_settings values (@p0, 'BaseVeldabexUrl', 'https://lms.example.org');
         insert into users (id, mandator_id, firstname, lastname, email, language_id, manager_id) values (9, @p0, 'Cy', 'Boss', 'boss@example.org', 1031, null),
@@ -153,6 +162,18 @@ namespace Veldabex.Jobs.Tests
     }
 
     [Fact]
+    public void DataExchangeMailThatFailsForASubscriberIsLogged()
+    {
+      var area = Id("insert into data_exchange_areas (mandator_id, name) values (@p0, 'Plans')");
+      TestDb.Exec("insert into data_exchange_subscribers values (@p0, 7); insert into data_exchange_files (area_id, name, created, createdBy) values (@p0, 'new.pdf', localtimestamp - interval '1 hour', 9)", area);
+
+      TestDb.RunJob("Veldabex.Jobs.JobsLib.DataExchangeEmailJob");
+
+      Assert.Empty(Mails().Rows);
+      Assert.Contains(Log.GetEvents(), e => e.Level == Level.Error && e.RenderedMessage.EndsWith("dataexchange reminder to user 7") && e.ExceptionObject.Message.Contains("No mail template"));
+    }
+
+    [Fact]
     public void AppointmentsReminderListsTheDueAppointmentsOnceAndSetsTheMailDate()
     {
       Template("Learner.Kommunikation.Termine.AppointmentsReminder", "Appointments", "Hi {firstname}--REPEATER_SECTION_DONTDELETE--{AppointmentTitle}|{AppointmentStart}|{AppointmentEnd}|{AppointmentLocation}|{AppointmentStarterURL}");
@@ -166,6 +187,18 @@ namespace Veldabex.Jobs.Tests
       Assert.Matches("^Hi Ann" + "Kickoff\\|01/02/2030 9:00 AM\\|01/02/2030 10:00 AM\\|Room 1\\|<a href=\"https://lms.example.org/Desktop.aspx\\?room=Appointments&type=Appointment&appt=[-0-9a-f]+&mandator_id=[-0-9a-f]+\">Kickoff</a>\\s+"
         + "Review\\|01/03/2030 2:00 PM\\|\\|Room 2\\|<a [^>]+>Review</a>\\s+$", mails.Rows[0]["body"].ToString());
       Assert.NotEqual(DBNull.Value, TestDb.Table("select appointmentMailDate from users where id = 7").Rows[0][0]);
+    }
+
+    [Fact]
+    public void AppointmentsReminderWithoutARepeaterSectionIsFilledWithTheFirstAppointment()
+    {
+      Template("Learner.Kommunikation.Termine.AppointmentsReminder", "Appointments", "Hi {firstname}: {AppointmentTitle}|{AppointmentLocation}");
+      TestDb.Exec(@"insert into appointments (mandator_id, title, location, startDate, endDate, reminderDays) values (@p0, 'Kickoff', 'Room 1', '2030-01-02 09:00', null, 10000);
+        insert into appointment_users select id, 7 from appointments", _mandatorId);
+
+      TestDb.RunJob("Veldabex.Jobs.JobsLib.AppointmentsEmailJob");
+
+      Assert.Equal("Hi Ann: Kickoff|Room 1", Mails().Rows[0]["body"].ToString().Trim());
     }
   }
 }

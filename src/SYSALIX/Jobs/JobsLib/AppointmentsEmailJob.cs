@@ -232,9 +232,9 @@ namespace Veldabex.Jobs.JobsLib
                 else
                 {
                     // kein Repeater Bereich als Platzhalter vorhanden!
-                    Body = Body.ToString().Remove(pos1);
+                    Body = string.Empty;
 
-                    string sett = Body.Replace("{AppointmentTitle}", WebUtility.HtmlEncode(drColl[0]["AppointmentTitle"].ToString()));
+                    string sett = sContainerBody.Replace("{AppointmentTitle}", WebUtility.HtmlEncode(drColl[0]["AppointmentTitle"].ToString()));
                     sett = sett.Replace("{AppointmentStart}", DateRangeFormatter.FormatDateRange(
                             CommonHelper.GetDate(drColl[0]["AppointmentStartDate"]), null, new Localization(LanguageId, mandator.ResourceString).ShortDateTimeFormat) + "  " + baseVeldabexUrl + helios_urlappointmentSuffix
                             + "&type=" + drColl[0]["AppointmentType"].ToString()

@@ -122,7 +122,7 @@ namespace Veldabex.Jobs.JobsLib
             }
             catch (Exception exc)
             {
-                string excMessage = exc.Message;
+                log.Error(string.Format("Caught exception while sending the dataexchange reminder to user {0}", iUserId), exc);
             }
             finally
             {
