@@ -56,7 +56,7 @@ namespace Veldabex.Jobs.Tests
     }
 
     [Fact]
-    public void OnlyActiveTpmExchangersRunEachAfterTheOtherAndARunningOneIsLeftAndReset()
+    public void OnlyActiveTpmExchangersRunEachAfterTheOtherAndARunningOneIsLeftToItsExecution()
     {
       TestDb.Exec(@"insert into exchangers (qualification_id, codeKey, exchangerType, isActive, is_running) values
         (@p0, 'StartProgress', 'Tpm', false, false), (@p0, 'FinishProgress', 'Other', true, false), (@p0, 'Progress', 'TPM', null, false),
@@ -66,8 +66,9 @@ namespace Veldabex.Jobs.Tests
 
       Assert.Equal("ExportAdministrators:3:-1:3 ExportAdministratorsOrdinaryEmployees:1:-1:3 ExportAdministratorsOrdinaryEmployees:2:-1:3", Exports());
       Assert.True(Logged("Exchangers ExportAllEmployees for qualification " + _qualification + " in the mandator Alpha is allready being executed"));
-      Assert.Equal(0L, TestDb.Table("select count(*) from exchangers where is_running").Rows[0][0]);
+      Assert.Equal("ExportAllEmployees", TestDb.Table("select string_agg(codeKey, ',') from exchangers where is_running").Rows[0][0]);
 
+      TestDb.Exec("update exchangers set is_running = false");
       TestDb.RunJob(ExchangerJob);
       Assert.Equal(3, TestDb.Table("select * from exchanger_exports where codeKey = 'ExportAllEmployees'").Rows.Count);
     }

@@ -136,12 +136,14 @@ namespace Veldabex.Jobs.JobsLib
                 log.InfoFormat("Setting Simulation flag = {0}  for exchanger {1}", Simulate.GetHashCode().ToString(), logic.ToString()); 
                 exchanger.SimulateExporter = Simulate;
 
+                bool runByOther = false;
                 try
                 {
                     exchanger.JobRun(mandator.ScriptUser);
                 }
                 catch (DuplicateException) //in case that the job is allready running, go continue, do NOT mess up files
                 {
+                    runByOther = true;
                     log.WarnFormat("Exchangers {0} for qualification {1} in the mandator {2} is allready being executed, no parallism is allowed", logic.ToString(), qualificationId, mandator.Name); 
                 }
                 catch (Exception ex)
@@ -150,8 +152,9 @@ namespace Veldabex.Jobs.JobsLib
                 }
                 finally
                 {
-                    //set the state to false, needed if the Job crashes unexpected
-                    exchanger.ChangeExchangerState(false);
+                    //set the state to false, needed if the Job crashes unexpected; the running state of another execution stays
+                    if (!runByOther)
+                        exchanger.ChangeExchangerState(false);
                 }
             }
         }

@@ -62,7 +62,7 @@ namespace Veldabex.Jobs.JobsLib
             _endOfExecutionYear = new DateTime(_executionDate.Year, 12, 31, 23, 59, 59);
             _startOfYearAfterExecution = new DateTime(_executionDate.Year+1, 1, 1);
             var _durationTillNewYear = _startOfYearAfterExecution - _executionDate;
-            _daysTillEndOfExecutionYear = _durationTillNewYear.TotalDays.ToString();
+            _daysTillEndOfExecutionYear = ((int)_durationTillNewYear.TotalDays).ToString();
             _weeksTillEndOfExecutionYear = ((int)(_durationTillNewYear.TotalDays / 7)).ToString();
 
             Log.Info($"Running Calendar Yearly Certification Job at: {_executionDate} for Mandator: {mandator.Name}");
@@ -265,7 +265,7 @@ namespace Veldabex.Jobs.JobsLib
             {
                 Guid itemId = managerNotification.ItemId;
                 ManagerReCertNotificationRecipient recipientManagers = managerNotification.ManagerRecipients.Value;
-                List<int> managedUsersIds = notificationCallResult.Value.Where(notification => notification.ItemId == itemId)
+                List<int> managedUsersIds = notificationCallResult.Value.Where(notification => notification.ItemId == itemId && notification.User?.UserId != null)
                     .Select(notification => notification.User.UserId.Value).ToList();
 
                 

@@ -46,7 +46,7 @@ namespace Veldabex.Jobs.JobsLib
                 if (populationResult.Failure)
                 {
                     log.ErrorFormat("Population of recertification overview cache for mandator {0} failed with result: {1}", mandator.Name, populationResult.Error);
-                    return;
+                    continue;
                 }
             }
         }

@@ -24,9 +24,9 @@ namespace Veldabex.Jobs.JobsLib
         {
             log.Info("Start AzureUsersSyncJob.");
 
-            try
+            foreach (var mandator in _mandators)
             {
-                foreach (var mandator in _mandators)
+                try
                 {
                     var appId = BOConfiguration.Instance.GetConfiguration("AzureSyncAppId", mandator.Id);
                     if (string.IsNullOrEmpty(appId))
@@ -36,10 +36,10 @@ namespace Veldabex.Jobs.JobsLib
 
                     AzureManager.SyncUsers(mandator.Id, appId);
                 }
-            }
-            catch (Exception objException)
-            {
-                log.Error("Caught exception while running AzureUsersSyncJob.", objException);
+                catch (Exception objException)
+                {
+                    log.Error("Caught exception while running AzureUsersSyncJob.", objException);
+                }
             }
 
             log.Info("Finished AzureUsersSyncJob.");

@@ -24,18 +24,18 @@ namespace Veldabex.Jobs.JobsLib
         {
             log.Info("Start DeleteUserStatusHistoryJob.");
 
-            try
+            foreach (var mandator in _mandators)
             {
-                foreach (var mandator in _mandators)
+                try
                 {
                     BOStatusMaintenance.PreDeleteStatuses(mandator);
                     BOStatusMaintenance.PhysicallyDeleteStatuses(mandator);                 
-                };
-            }
-            catch (Exception objException)
-            {
-                log.Error("Caught exception while running DeleteUserStatusHistoryJob.", objException);
-            }
+                }
+                catch (Exception objException)
+                {
+                    log.Error("Caught exception while running DeleteUserStatusHistoryJob.", objException);
+                }
+            };
            
             log.Info("Finished DeleteUserStatusHistoryJob.");
         }
