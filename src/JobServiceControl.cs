@@ -8,7 +8,7 @@ namespace Veldabex.Jobs
   {
     private static string VeldabexGivenServiceName = VeldabexJobsServiceNameDefault;
     public const string VeldabexJobsServiceNameDefault = "VeldabexJobs";
-    public const string VeldabexJobAwayEvent = "VELDABEX_JOBS_WAKE_UP_EVENT";
+    public const string VeldabexJobAwakeEvent = "VELDABEX_JOBS_WAKE_UP_EVENT";
 
 
     /// <summary>
@@ -169,7 +169,7 @@ namespace Veldabex.Jobs
       try
       {
         // try to get a handle of veldabex-jobs process event
-        using (var handle = EventWaitHandle.OpenExisting(JobServiceControl.VeldabexJobAwayEvent))
+        using (var handle = EventWaitHandle.OpenExisting(JobServiceControl.VeldabexJobAwakeEvent))
         {
           // signalize the handle
           handle.Set();

@@ -59,7 +59,7 @@ namespace Veldabex.Jobs
       var processId = int.Parse(ConfigurationManager.AppSettings["ProcessId"]);
       var pollingInterval = TimeSpan.FromSeconds(int.Parse(ConfigurationManager.AppSettings["PollingIntervalSeconds"]));
       log.InfoFormat("Jobs thread started for process id {0}", processId);
-      using (var wakeUp = new EventWaitHandle(false, EventResetMode.AutoReset, JobServiceControl.VeldabexJobAwayEvent))
+      using (var wakeUp = new EventWaitHandle(false, EventResetMode.AutoReset, JobServiceControl.VeldabexJobAwakeEvent))
       using (var processJobs = new ProcessJobs(processId, ConfigurationManager.ConnectionStrings["Veldabex"].ConnectionString, _stopEvent))
       {
         while (WaitHandle.WaitAny(new WaitHandle[] { _stopEvent, _notPaused }) != 0)

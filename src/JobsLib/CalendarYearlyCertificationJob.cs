@@ -61,9 +61,9 @@ namespace Veldabex.Jobs.JobsLib
             _executionDate = this.RunTime?.DateTime ?? Database.GetDatabaseTime();
             _endOfExecutionYear = new DateTime(_executionDate.Year, 12, 31, 23, 59, 59);
             _startOfYearAfterExecution = new DateTime(_executionDate.Year+1, 1, 1);
-            var _durationTillNewYear = _startOfYearAfterExecution - _executionDate;
-            _daysTillEndOfExecutionYear = ((int)_durationTillNewYear.TotalDays).ToString();
-            _weeksTillEndOfExecutionYear = ((int)(_durationTillNewYear.TotalDays / 7)).ToString();
+            var durationTillNewYear = _startOfYearAfterExecution - _executionDate;
+            _daysTillEndOfExecutionYear = ((int)durationTillNewYear.TotalDays).ToString();
+            _weeksTillEndOfExecutionYear = ((int)(durationTillNewYear.TotalDays / 7)).ToString();
 
             Log.Info($"Running Calendar Yearly Certification Job at: {_executionDate} for Mandator: {mandator.Name}");
                 
@@ -116,7 +116,7 @@ namespace Veldabex.Jobs.JobsLib
 
         private Result SendExpiryMailAndSetDate(Mandator mandator, CalendarYearlyCertificationExpiry expiry)
         {
-            int gigeUserId = expiry.User.UserId.Value;
+            int userId = expiry.User.UserId.Value;
             string shortDateFormat = GetShortDateFormat(expiry.User.LanguageId, mandator);
 
             var certificationStartEnd = new CalendarYearlyCertification().GetStartAndEndOfCertification(expiry.CertificationType, expiry.CertYearlyStartYear.Value, expiry.CertYearlyInterval.Value);
@@ -128,7 +128,7 @@ namespace Veldabex.Jobs.JobsLib
                 (_executionDate.AddDays(-1)).ToString(shortDateFormat),
                 expiry.ItemId,
                 mandator.Id,
-                gigeUserId,
+                userId,
                 certificationStartDate: certificationStartEnd.Item1,
                 certificationEndDate: certificationStartEnd.Item2);
 
@@ -138,14 +138,14 @@ namespace Veldabex.Jobs.JobsLib
             var sendMailResult = new CoordinatedMailSender(
                 expiry.ExpiryVariantTemplateCodekey ?? $"ModuleItemStatusOverride.OverrideAlert.{expiry.ItemType}",
                 expiryMailContext, expiryPlaceholderCombiner, expiry.ItemId, null)
-                .SendEmail(new MailRecipient(expiry.User), null, gigeUserId);
+                .SendEmail(new MailRecipient(expiry.User), null, userId);
 
             if (!sendMailResult.Success)
             {
                 return sendMailResult;
             }
 
-            BOModules.UserNotificationHandled(gigeUserId, expiry.ItemId, UserNotificationType.YearlyRecertificationItemExpired);
+            BOModules.UserNotificationHandled(userId, expiry.ItemId, UserNotificationType.YearlyRecertificationItemExpired);
             return Result.Ok();
         }
         private bool ProcessBeginnings(Mandator mandator)
@@ -204,7 +204,7 @@ namespace Veldabex.Jobs.JobsLib
             {
                 return Result.Fail($"Tried to send begin mail for user object with no user Id, other details: {Newtonsoft.Json.JsonConvert.SerializeObject(begin)}");
             }
-            int gigeUserId = begin.User.UserId.Value;
+            int userId = begin.User.UserId.Value;
 
             CalendarYearlyBeginContext beginMailContext = new CalendarYearlyBeginContext(begin, mandator.Id);
             var beginPlaceholderCombiner = new MessagePlaceholderCombiner<CalendarYearlyBeginContext>(beginMailContext, new CalendarYearlyBeginMailFactory(), new ActionExecutingUser());
@@ -215,14 +215,14 @@ namespace Veldabex.Jobs.JobsLib
                 beginPlaceholderCombiner, 
                 begin.ItemId, 
                 null)
-                .SendEmail(new MailRecipient(begin.User), null, gigeUserId);
+                .SendEmail(new MailRecipient(begin.User), null, userId);
 
             if (!sendMailResult.Success)
             {
                 return sendMailResult;
             }
 
-            BOModules.UserNotificationHandled(gigeUserId, begin.ItemId, UserNotificationType.YearlyRecertificationItemBegan, _executionDate);
+            BOModules.UserNotificationHandled(userId, begin.ItemId, UserNotificationType.YearlyRecertificationItemBegan, _executionDate);
             return Result.Ok();
         }
 
@@ -343,7 +343,7 @@ namespace Veldabex.Jobs.JobsLib
 
         private Result SendNotificationMail(Mandator mandator, CalendarYearlyCertificationNotification notification, BOExpiredItems.ExpirationAction action)
         {
-            int gigeUserId = notification.User.UserId.Value;
+            int userId = notification.User.UserId.Value;
 
             string shortDateFormat = GetShortDateFormat(notification.User.LanguageId, mandator);
 
@@ -356,7 +356,7 @@ namespace Veldabex.Jobs.JobsLib
                 _startOfYearAfterExecution.ToString(shortDateFormat), 
                 notification.ItemId, 
                 mandator.Id, 
-                gigeUserId,
+                userId,
                 _executionDate,
                 certificationStartDate: certificationStartEnd.Item1,
                 certificationEndDate: certificationStartEnd.Item2);
@@ -370,7 +370,7 @@ namespace Veldabex.Jobs.JobsLib
                 expiryPlaceholderCombiner, 
                 notification.ItemId, 
                 null)
-                .SendEmail(new MailRecipient(notification.User), null, gigeUserId);
+                .SendEmail(new MailRecipient(notification.User), null, userId);
         }
 
         private void SendEmailToTheManagersForItem(Mandator mandator, Dictionary<UserBasicDetails, List<int>> managerUsers, Guid itemId, string itemTitle, List<CalendarYearlyCertificationNotification> notifications, string contentVariantCodekey, DateTime startOfCertification, DateTime endOfCertification)

@@ -240,12 +240,12 @@ namespace Veldabex.Jobs.JobsLib
                         client.Send(msg);
 
                         //after email is send let's add the subject to our history
-                        Guid mandatoryId = (Guid)dr["mandator_id"];
+                        Guid mandatorId = (Guid)dr["mandator_id"];
                         string subject = dr["subject"].ToString();
                         string contentKey = dr["codekey"].ToString();
                         string sender = string.IsNullOrEmpty(fromFriendlyName) ? from : fromFriendlyName;
 
-                        BOMail.AddMailToNotifications(id, mandatoryId, to, ccs, bccs, sender, subject, contentKey);
+                        BOMail.AddMailToNotifications(id, mandatorId, to, ccs, bccs, sender, subject, contentKey);
 
                         BOMail.SetResult(id, 200, "Sent");
                     }

@@ -166,10 +166,10 @@ namespace Veldabex.Jobs.JobsLib
         protected override void Run()
         {
             //find all mandators and each qualification having exchangers configured to execute
-            List<Mandator> Mandators = GetJobMandators();
+            List<Mandator> mandators = GetJobMandators();
 
             //loop these
-            foreach (Mandator mandator in Mandators)
+            foreach (Mandator mandator in mandators)
             {
                 Dictionary<Guid, List<string>> qualificationExchangers = GetMandatorQualificationsExchangers(mandator);
 

@@ -632,7 +632,7 @@ namespace Veldabex.Jobs.JobsLib
                BOTraining.CertificateFilterValues.All, BOTraining.ExpectationFilterValues.All, YesNo.undefined, true,
                null, null, null, null, 0, 1, Int32.MaxValue, ref totalParticipants);
 
-         var foo = BOTrainingAction.CreateOvernightList(adminUser, trainingId, training, participants, out filterValue, out infoMessage);
+         var overnightLists = BOTrainingAction.CreateOvernightList(adminUser, trainingId, training, participants, out filterValue, out infoMessage);
          string fileName = adminUser.ResourceString("AdminURLs.AdminTrainingEventEditNights.ExportFile");
          Export.Exporter exporter = new Export.Exporter(adminUser);
          exporter.CreateUniqueFile(fileName, ".csv");
@@ -642,13 +642,13 @@ namespace Veldabex.Jobs.JobsLib
          exporter.WriteLine("");
          exporter.WriteLine(adminUser.ResourceStringWithSeparator("AdminTool.Inhalt.Trainings.AdminTrainingsUserList.Participants.Label"));
          exporter.WriteLine("");
-         exporter.WriteDataTable(foo[adminUser.ResourceString("AdminTool.Inhalt.Trainings.AdminTrainingsUserList.Participants.Label")], 0);
-         if (mandator.TrainingsShowTrainersInOvernightList && foo.ContainsKey("trainers") && foo["trainers"].Rows.Count > 0)
+         exporter.WriteDataTable(overnightLists[adminUser.ResourceString("AdminTool.Inhalt.Trainings.AdminTrainingsUserList.Participants.Label")], 0);
+         if (mandator.TrainingsShowTrainersInOvernightList && overnightLists.ContainsKey("trainers") && overnightLists["trainers"].Rows.Count > 0)
          {
             exporter.WriteLine("");
             exporter.WriteLine(adminUser.ResourceString("AdminTool.General.Lists.Caption.Trainers"));
             exporter.WriteLine("");
-            exporter.WriteDataTable(foo[adminUser.ResourceString("AdminTool.General.Lists.Caption.Trainers")], 0);
+            exporter.WriteDataTable(overnightLists[adminUser.ResourceString("AdminTool.General.Lists.Caption.Trainers")], 0);
          }
 
          return exporter.GetFileID();
