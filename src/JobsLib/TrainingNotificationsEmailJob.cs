@@ -442,7 +442,6 @@ namespace Veldabex.Jobs.JobsLib
 
       private void HandleMailMessageForOpenSeats(string mailKey, Mandator mandator, Guid trainingID, string title, DateTime startDate, DateTime endDate, string weekCount)
       {
-         const int LANG_DE = 1031;
          DataTable mandatorsSeatCount = BOTraining.SelectSeatCounts(null, null, trainingID, false, mandator.TrainingsMultiMandator);
          int totalSeats = GetTotalSeatCount(mandatorsSeatCount);
          int totalBookedSeats = mandatorsSeatCount.AsEnumerable().Sum(m => m.Field<int>("bookedSeatsMandator"));
@@ -578,7 +577,6 @@ namespace Veldabex.Jobs.JobsLib
 
       private void HandlePlainParticipantsList(Mandator mandator, Guid trainingID, string title, DateTime startDate, DateTime endDate)
       {
-         const int LANG_DE = 1031;
          List<Guid> attachmentIDs = new List<Guid>();
          Guid? attachmentFileID = CreatePlainParticipantList(mandator, trainingID);
          if (attachmentFileID.HasValue)
@@ -727,7 +725,7 @@ namespace Veldabex.Jobs.JobsLib
          {
             mandator = Veldabex.BizObjects.BOMandator.GetMandator((Guid)p["mandator_id"]);
             int userId = CommonHelper.GetInt(p["intUserCn"], 0);
-            int language = CommonHelper.GetInt(p["Language_ID"], 1031); // LANG_DE
+            int language = CommonHelper.GetInt(p["Language_ID"], LANG_DE);
                                                                         // Template of mail tp send
             string userMailCodeKey = mailCodeKey;
             if (isHybridTraining)
@@ -810,7 +808,6 @@ namespace Veldabex.Jobs.JobsLib
          if (BOMailTemplates.DoesBaseTemplateOrOUVariantsContainsPlaceholder(mandator, "Jobs.ProcessTrainingNotifications.FeedbackCompleted", "attachmentFeedbackResult", null))
             return HandleFeedbackCompletedPerTrainer(mandator, trainingTitleId, trainingID, title, startDate, endDate);
 
-         const int LANG_CODE = 1031;
          DataTable trainingUsersFeedbackStatus = BOTraining.GetTrainingUsersFeedbackStatus(trainingID, mandator.Id, true, BOTraining.NotificationType.ExecuteCompletedPerMandator, mandator.TrainingsRequireParticipationForPoll);
          int pollsExecuted = 0;
          int maxPolls = 0;
@@ -823,7 +820,7 @@ namespace Veldabex.Jobs.JobsLib
          }
          if (pollsExecuted == maxPolls && maxPolls != 0)
          {
-            SendMailToReceipients(mandator, "Jobs.ProcessTrainingNotifications.FeedbackCompleted", LANG_CODE,
+            SendMailToReceipients(mandator, "Jobs.ProcessTrainingNotifications.FeedbackCompleted", LANG_DE,
                trainingID, title, startDate, endDate, "");
             BOTraining.NotificationHandled(trainingID, BOTraining.NotificationType.ExecuteCompleted, BOTraining.NotificationAction.YesNotContinuously, mandator.TrainingsRequireParticipationForPoll);
             return true;
@@ -922,7 +919,6 @@ namespace Veldabex.Jobs.JobsLib
 
       private void HandleFeedbackCompletedPerMandator(Mandator mandator, Guid trainingID, string title, DateTime startDate, DateTime endDate)
       {
-         const int LANG_DE = 1031;
          DataTable mandatorsSeatCount = BOTraining.SelectSeatCounts(null, null, trainingID, false, false);
 
          foreach (DataRow row in mandatorsSeatCount.Rows)
@@ -965,7 +961,7 @@ namespace Veldabex.Jobs.JobsLib
          foreach (DataRow row in users.Rows)
          {
             int userId = CommonHelper.GetInt(row["user_id"], 0);
-            int language = CommonHelper.GetInt(row["Language_ID"], 1031); // LANG_DE
+            int language = CommonHelper.GetInt(row["Language_ID"], LANG_DE);
             string titleLearners = row["titleForLearners"].ToString();
             Guid titleId = CommonHelper.GetGuid(row["trainingTitle_id"]);
             string tag = row["tag"].ToString();
