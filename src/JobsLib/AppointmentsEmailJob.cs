@@ -184,7 +184,7 @@ namespace Veldabex.Jobs.JobsLib
 
                 if (pos1 > 0)
                 {
-                    Body = Body.ToString().Remove(pos1);
+                    Body = Body.Remove(pos1);
                     string sett = sContainerBody.Substring(pos2, sContainerBody.Length - pos2);
                     string sBody = string.Empty;
 
@@ -211,7 +211,6 @@ namespace Veldabex.Jobs.JobsLib
                         sbLearnerHref.Append(WebUtility.HtmlEncode(dr["AppointmentTitle"].ToString()));
                         sbLearnerHref.Append("</a>");
 
-                        sBody = string.Empty;
                         sBody = sett.Replace("{AppointmentTitle}", WebUtility.HtmlEncode(dr["AppointmentTitle"].ToString()));
                         sBody = sBody.Replace("{AppointmentStart}", DateRangeFormatter.FormatDateRange( 
                             CommonHelper.GetDate(dr["AppointmentStartDate"]), null, new Localization(LanguageId, mandator.ResourceString).ShortDateTimeFormat));

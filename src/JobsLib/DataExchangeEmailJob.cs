@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -103,10 +102,6 @@ namespace Veldabex.Jobs.JobsLib
             int iUserId = _userIds[0];
             try
             {
-                // Fill parameter list with parameter
-                List<SqlParameter> parameters = new List<SqlParameter>();
-                parameters.Add(new SqlParameter("@intUserCn", iUserId));
-
                 // Check if user wants Emails
                 System.Data.DataRow dr = BOUser.Select(iUserId);
                 if (!dr.IsNull("email"))
@@ -167,7 +162,7 @@ namespace Veldabex.Jobs.JobsLib
 
             foreach (DataRow entry in entries)
             {
-                string entryPart = (string)entryTemplate.Clone();
+                string entryPart = entryTemplate;
 
                 entryPart = entryPart.Replace("{postingLink}", BODataExchangeAreas.BuildEntryLink(new Guid(entry["fileId"].ToString()), new Guid(entry["area_id"].ToString()), new Guid(entry["mandator_id"].ToString()), baseUrl, entry["name"].ToString()));
                 entryPart = entryPart.Replace("{postingLinkExternal}", BODataExchangeAreas.BuildEntryLinkExternal(new Guid(entry["fileId"].ToString()), new Guid(entry["area_id"].ToString()), new Guid(entry["mandator_id"].ToString()), mandator.BaseExternalUrl, entry["name"].ToString()));

@@ -212,7 +212,7 @@ namespace Veldabex.Jobs.JobsLib
 				            }
 			            }
 
-                        client = (SmtpClient)MailFactories.SmtpClientInstance(mailType, ConfigurationManager.AppSettings["MailSmtpServer"]);
+                        client = MailFactories.SmtpClientInstance(mailType, ConfigurationManager.AppSettings["MailSmtpServer"]);
 
                         // Read / decrypt credentials to access smtp server
 

@@ -80,7 +80,7 @@ namespace Veldabex.Jobs.JobsLib
             }
             catch (Exception ex)
             {
-                log.Warn($"Could not send message {"Module.CurrentLearningStatus.Notification"} for : {mandator.Name} {userLastName} ({userId})", ex);
+                log.Warn($"Could not send message Module.CurrentLearningStatus.Notification for : {mandator.Name} {userLastName} ({userId})", ex);
             }
         }
 
@@ -137,7 +137,7 @@ namespace Veldabex.Jobs.JobsLib
             }
             catch (Exception ex)
             {
-                log.Warn($"Could not send message {"Module.Availability.Notification"} for : {mandator.Name} {userLastName} ({userId})", ex);
+                log.Warn($"Could not send message Module.Availability.Notification for : {mandator.Name} {userLastName} ({userId})", ex);
             }
         }
 
@@ -173,8 +173,7 @@ namespace Veldabex.Jobs.JobsLib
 
             foreach (DataRow row in userTable.Rows)
             {
-                var rowStatus = ProgressState.notStarted;
-                rowStatus = (ProgressState)Utilities.GetInt(row["status"], ProgressState.notStarted.GetHashCode());
+                var rowStatus = (ProgressState)Utilities.GetInt(row["status"], (int)ProgressState.notStarted);
 
                 var itemType = (ItemType)Convert.ToInt32(row["itemType"]);
                 var expiredString = row["overrideDate"] != DBNull.Value || row["voluntaryOverrideDate"] != DBNull.Value ? string.Format(" ({0})", mandator.ResourceString("AdminSelectTargetGroupsForExport.Expired")) : "";

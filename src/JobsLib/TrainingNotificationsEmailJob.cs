@@ -185,7 +185,7 @@ namespace Veldabex.Jobs.JobsLib
             mandator.TrainingNotificationsSeatsWeeks, mandator.TrainingNotificationsParticipantsListDays, mandator.TrainingNotificationsAutoReleaseWarningWeeks,
             mandator.TrainingNotificationsBookedParticipantsWeeks, mandator.TrainingNotificationsTrainerInfoWeeks,
             mandator.TrainingNotificationsFeedbackReminder, mandator.TrainingNotificationsPreconditionsNotMetFirstWeeks, mandator.TrainingNotificationsPreconditionsNotMetLastWeeks, mandator.TrainingsRequireParticipationForPoll,
-            new TrainingMailSettings(new Func<string, string>(mandator.GetSetting)).EventFeedbackStartDate);
+            new TrainingMailSettings(mandator.GetSetting).EventFeedbackStartDate);
 
          List<Guid> trainingTitles = new List<Guid>();
 
@@ -606,7 +606,6 @@ namespace Veldabex.Jobs.JobsLib
                + mandator.ResourceString(LANG_DE, "AdminTool.Inhalt.Trainings.AdminTrainingsUserList.Trainers.Label") + ": " + string.Join(", ", trainersList.ToArray());
             string exportFilePrefix = mandator.ResourceString(LANG_DE, "AdminTool.Inhalt.Trainings.UserList.ParticipantList");
             string logoBase64UrlEncoded = mandator.ResourceString(LANG_DE, "AdminTrainingEvent.ParticipantsList.Footer.ExportForMail");
-            VeldabexSettings veldabexSettings = new VeldabexSettings(new Func<string, string>(mandator.GetSetting));
             var exporter = ParticipantListExportHelper.GetExporterForMandator(mandator, exportTitle, info, logoBase64UrlEncoded, exportFilePrefix, t);
             attachmentFileID = exporter.GetFileID(mandator.Id, executingUser.UserId);
          }
@@ -813,10 +812,8 @@ namespace Veldabex.Jobs.JobsLib
          int maxPolls = 0;
          foreach (DataRow row in trainingUsersFeedbackStatus.Rows)
          {
-            int pExe = Convert.ToInt32(row["pollsExecuted"]);
-            int mP = Convert.ToInt32(row["maxPolls"]);
-            pollsExecuted += pExe;
-            maxPolls += mP;
+            pollsExecuted += Convert.ToInt32(row["pollsExecuted"]);
+            maxPolls += Convert.ToInt32(row["maxPolls"]);
          }
          if (pollsExecuted == maxPolls && maxPolls != 0)
          {
@@ -932,10 +929,8 @@ namespace Veldabex.Jobs.JobsLib
             int maxPolls = 0;
             foreach (DataRow userRow in trainingUsersFeedbackStatus.Rows)
             {
-               int pExe = Convert.ToInt32(userRow["pollsExecuted"]);
-               int mP = Convert.ToInt32(userRow["maxPolls"]);
-               pollsExecuted += pExe;
-               maxPolls += mP;
+               pollsExecuted += Convert.ToInt32(userRow["pollsExecuted"]);
+               maxPolls += Convert.ToInt32(userRow["maxPolls"]);
             }
             if (maxPolls > 0 && pollsExecuted == maxPolls)
             {
@@ -966,8 +961,7 @@ namespace Veldabex.Jobs.JobsLib
             Guid titleId = CommonHelper.GetGuid(row["trainingTitle_id"]);
             string tag = row["tag"].ToString();
 
-            KeyValuePair<string, string>? customPart = new KeyValuePair<string, string>?();
-            customPart = new KeyValuePair<string, string>("seminar", titleLearners);
+            KeyValuePair<string, string>? customPart = new KeyValuePair<string, string>("seminar", titleLearners);
 
             var context = new TrainingTitleNotificationContext(
                titleLearners,
@@ -1077,7 +1071,7 @@ namespace Veldabex.Jobs.JobsLib
          if (!string.IsNullOrEmpty(customPartName))
          {
             placeholders.Add(customPartName, customPart);
-            customPart1 = new KeyValuePair<string, string>?(new KeyValuePair<string, string>(customPartName, customPart));
+            customPart1 = new KeyValuePair<string, string>(customPartName, customPart);
          }
 
          DataRow training = BOTraining.Select(mandator.Id, trainingID);

@@ -123,7 +123,7 @@ namespace Veldabex.Jobs.JobsLib
           string[] paramTokens = param.Split('=');
           if (paramTokens.Length == 2)
           {
-            _dicParameters[paramTokens[0].ToString().Trim().ToLower()] = paramTokens[1].ToString().Trim();
+            _dicParameters[paramTokens[0].Trim().ToLower()] = paramTokens[1].Trim();
           }
         }
       }
